@@ -1,0 +1,9 @@
+namespace RaldeNo.Integration.Service.Mikrotik
+{
+    public enum Condition
+    {
+        Equal,
+        GreaterThan,
+        LessThan
+    }
+}

@@ -1,0 +1,8 @@
+namespace RaldeNo.Services.Integrator.Integration.Entities
+{
+    public enum TypeMessage
+    {
+        Received,
+        Sent
+    }
+}

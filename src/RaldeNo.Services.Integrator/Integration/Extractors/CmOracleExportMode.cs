@@ -1,0 +1,8 @@
+namespace RaldeNo.Services.Integrator.Integration.Extractors
+{
+    internal enum CmOracleExportMode
+    {
+        Live,
+        Preview
+    }
+}

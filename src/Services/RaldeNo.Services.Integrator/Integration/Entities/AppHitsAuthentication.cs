@@ -1,0 +1,7 @@
+namespace RaldeNo.Services.Integrator.Integration.Entities
+{
+    public class AppHitsAuthentication
+    {
+        public string Token { get; set; }
+    }
+}

@@ -1,0 +1,40 @@
+using System;
+using System.Configuration;
+using System.Timers;
+using RaldeNo.Integration.Service.Integration;
+using RaldeNo.Integration.Service.Integration.Interfaces;
+using RaldeNo.Services.Core;
+using RaldeNo.Services.Core.Repositories;
+using RaldeNo.Services.Integrator.Integration.Repositories;
+
+namespace RaldeNo.Services.Integrator.Integration.Controllers
+{
+    public class DesbravadorFrontOfficeController : IntegratorByTimer, IIntegratorController
+    {
+        private readonly DesbravadorFrontOfficeRepository _pmsRepository;
+
+        public DesbravadorFrontOfficeController(IAccessRepository accessRepository) : base(accessRepository)
+        {
+            _pmsRepository = new DesbravadorFrontOfficeRepository();
+        }
+
+        public override void Initialize()
+        {
+            if (string.IsNullOrEmpty(ApplicationBootStrapper
+               .Company.IntegrationConfiguration.DesbravadorLightWebApi.IntegrationUrl))
+            {
+                ErrorsLogger.LogError("INTEGRAÇÃO", "A url de integração não foi definida!");
+
+                return;
+            }
+
+            var integrationTime = Convert.ToInt32(ConfigurationManager.AppSettings["IntegrationTime"] ?? "120000");
+
+            var updater = new Timer(integrationTime);
+
+            updater.Elapsed += (sender, eventArgs) => { SynchronizeWithPms(_pmsRepository.GetGuests, "Desbravador FrontOffice"); };
+
+            updater.Start();
+        }
+    }
+}
