@@ -7,14 +7,6 @@ using Oracle.ManagedDataAccess.Client;
 
 namespace RaldeNo.Services.Integrator.Integration.Diagnostics
 {
-	public interface IOracleDiagnosticQueries
-	{
-		TotvsCmOracleDiagnosticFacts Collect(
-			int hotelId,
-			DateTime? checkpointUtc,
-			int sampleSize);
-	}
-
 	public sealed class OracleDiagnosticQueries : IOracleDiagnosticQueries
 	{
 		private static readonly string[] ExportWriteTables = new[]

@@ -477,7 +477,7 @@ namespace RaldeNo.Integration.Service.Mikrotik
             }
         }
 
-        public object First(Session session, Action action)
+        public dynamic First(Session session, Action action)
         {
             _session = session;
 
@@ -502,7 +502,7 @@ namespace RaldeNo.Integration.Service.Mikrotik
             }
         }
 
-        public object First(Session session)
+        public dynamic First(Session session)
         {
             _session = session;
 

@@ -4,6 +4,7 @@ namespace RaldeNo.Integration.Service.Mikrotik
     {
         Success,
         Error,
-        UserNotExistInInterface
+        UserNotExistInInterface,
+        UnexpectedError
     }
 }

@@ -19,7 +19,7 @@ namespace RaldeNo.Services.Integrator.Services
 
             try
             {
-                _client.GetQueueUrl(request);
+                _client.GetQueueUrlAsync(request).GetAwaiter().GetResult();
                 return true;
             }
             catch (QueueDoesNotExistException)
@@ -34,7 +34,7 @@ namespace RaldeNo.Services.Integrator.Services
 
             try
             {
-                GetQueueUrlResponse response = _client.GetQueueUrl(request);
+                GetQueueUrlResponse response = _client.GetQueueUrlAsync(request).GetAwaiter().GetResult();
 
                 return response == null ? null : response.QueueUrl;
             }
@@ -47,7 +47,7 @@ namespace RaldeNo.Services.Integrator.Services
         public string CreateQueue(string queueName)
         {
             CreateQueueRequest request = new CreateQueueRequest(queueName);
-            CreateQueueResponse response = _client.CreateQueue(request);
+            CreateQueueResponse response = _client.CreateQueueAsync(request).GetAwaiter().GetResult();
 
             return response == null ? null : response.QueueUrl;
         }
@@ -60,7 +60,7 @@ namespace RaldeNo.Services.Integrator.Services
                 MessageBody = message
             };
 
-            SendMessageResponse response = _client.SendMessage(request);
+            SendMessageResponse response = _client.SendMessageAsync(request).GetAwaiter().GetResult();
 
             return response == null ? null : response.MessageId;
         }
@@ -70,7 +70,7 @@ namespace RaldeNo.Services.Integrator.Services
             ReceiveMessageRequest request = new ReceiveMessageRequest(queueUrl);
             request.MaxNumberOfMessages = 10;
 
-            ReceiveMessageResponse response = _client.ReceiveMessage(request);
+            ReceiveMessageResponse response = _client.ReceiveMessageAsync(request).GetAwaiter().GetResult();
 
             return response == null ? null : response.Messages;
         }

@@ -87,7 +87,7 @@ namespace RaldeNo.Integration.Service.Integration
             {
                 field.InitialPosition = position;
 
-                if (field.Type == Entities.FieldType.Fixed)
+                if (field.Type == Entities.FieldType.@fixed)
                     field.Length = string.IsNullOrEmpty(field.Content) ? 0 : field.Content.Length;
 
                 position += field.Length;

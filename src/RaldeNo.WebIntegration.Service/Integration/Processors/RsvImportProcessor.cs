@@ -1,4 +1,5 @@
 using RaldeNo.Integration.Service.Integration.Entities;
+using RaldeNo.Services.Core;
 using RaldeNo.Services.Integrator.Integration.Extractors;
 
 namespace RaldeNo.Integration.Service.Integration.Processors

@@ -14,6 +14,10 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
     public class TotvsCmOracleSyncAdapter : TotvsCmSyncAdapterBase
     {
         internal const int ReservationDetailBatchSize = 1000;
+        internal const int LocalityKindCountry = 0;
+        internal const int LocalityKindState = 1;
+        internal const int LocalityKindCity = 2;
+        internal const int LocalityKindProfession = 3;
         internal const string GuestHotelScopeSql = @"
                 SELECT COUNT(*)
                 FROM RESERVASFRONT R

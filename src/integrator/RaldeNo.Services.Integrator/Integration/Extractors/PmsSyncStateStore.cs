@@ -7,12 +7,6 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
     /// not overlap already-processed data. The value is the successful start
     /// of the last cycle — never the finish.
     /// </summary>
-    public interface IPmsSyncCheckpoint
-    {
-        bool TryLoad(out DateTime timestamp);
-        bool Persist(DateTime timestamp);
-    }
-
     public sealed class FilePmsSyncCheckpoint : IPmsSyncCheckpoint
     {
         public FilePmsSyncCheckpoint()
