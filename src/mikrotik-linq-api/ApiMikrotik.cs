@@ -123,7 +123,7 @@ namespace RaldeNo.Integration.Service.Mikrotik
 
         /// <summary>
         /// Lê as sentenças da resposta até o !done (ou !fatal). Cada sentença vem como uma string só, com as palavras
-        /// emendadas, por exemplo "!re=.id=*3=name=teste" e "!done=ret=*4".
+        /// emendadas, por exemplo "!re=.id=*3=name=teste", "!done=ret=*4" e "!fatal=not logged in".
         /// </summary>
         public List<string> Read()
         {
@@ -136,7 +136,13 @@ namespace RaldeNo.Integration.Service.Mikrotik
 
                 if (length > 0)
                 {
-                    sentence.Append(Encoding.UTF8.GetString(readBytes(length)));
+                    string word = Encoding.UTF8.GetString(readBytes(length));
+
+                    // palavras sem '=' (a mensagem do !fatal, por exemplo) ficam separadas por '=' como os atributos
+                    if (sentence.Length > 0 && !word.StartsWith("="))
+                        sentence.Append('=');
+
+                    sentence.Append(word);
                     continue;
                 }
 

@@ -24,7 +24,16 @@ namespace JalbeZo.Stubs
 
             app.Lifetime.ApplicationStarted.Register(() =>
             {
-                listener.Start();
+                try
+                {
+                    listener.Start();
+                }
+                catch (SocketException e)
+                {
+                    app.Logger.LogCritical(e, "MikroTik stand-in cannot listen on 127.0.0.1:{Port}", port);
+                    app.Lifetime.StopApplication();
+                    return;
+                }
                 _ = router.AcceptAsync(listener, stopping);
             });
             stopping.Register(listener.Stop);

@@ -14,7 +14,8 @@
 //          -> 200 [ErbonEntity: {"IdBooking","IdGuest","RoomDescription","GuestName","CheckOutDate",...}] | 401 | 404
 //   Silbeck (/silbeck)
 //     POST /silbeck/v1/liberar?client_id=c&client_secret=s   (no body)
-//          -> 200 {"access_token":t,"token_type":"bearer","expires_in":secondsLeft} | 401
+//          -> 200 {"access_token":t,"token_type":"bearer","expires_in":tokenSeconds} | 401
+//          (values as the query string decodes them: a "+" in the secret reads as a space)
 //     GET  /silbeck/v1/ListaEstadia?Fechado=False  Authorization: Bearer t   (list key = the token's client_id)
 //          -> 200 {"ListaEstadia":[{"Id","Apartamento","ListaHospede":[{"Id","Nome","Email","Telefone"}]}]} | 401 | 404
 //          (a stay that has a boolean "Fechado" is left out when it differs from the Fechado asked for)
@@ -85,7 +86,7 @@ namespace JalbeZo.Stubs
             public readonly Dictionary<string, (string User, DateTime Until)> Tokens = new Dictionary<string, (string, DateTime)>();
             public int TokenSeconds = 3600;
             public readonly Dictionary<string, StoredList> Lists = new Dictionary<string, StoredList>();
-            public readonly Dictionary<string, JsonArray> Published = new Dictionary<string, JsonArray>();
+            public readonly Dictionary<string, StoredList> Published = new Dictionary<string, StoredList>();
             public readonly Dictionary<string, (int Status, int Times)> Failures = new Dictionary<string, (int, int)>();
             public readonly Dictionary<string, int> Counts = new Dictionary<string, int>();
             public readonly List<object> Calls = new List<object>();
@@ -99,7 +100,7 @@ namespace JalbeZo.Stubs
             public void Reset()
             {
                 Accounts.Clear(); Tokens.Clear(); Lists.Clear(); Published.Clear(); Failures.Clear();
-                Counts.Clear(); Calls.Clear(); TokenSeconds = 3600;
+                Counts.Clear(); Calls.Clear(); TokenSeconds = 3600; Seq = 0;
             }
 
             public string Issue(string user)
@@ -147,12 +148,13 @@ namespace JalbeZo.Stubs
             MapSilbeck(app, silbeck);
             MapDesbravadorFrontOffice(app, fo);
             MapDesbravadorLightWeb(app, lw);
-            foreach (var p in new[] { "/conceptprime", "/conceptprime/{list}" })
-                app.MapGet(p, (HttpContext ctx, string list) => Serve(concept, ctx, "guests", list ?? "default",
-                    () => Listed(concept, "guests", list ?? "default")));
-            foreach (var p in new[] { "/cmweb", "/cmweb/{list}" })
-                app.MapGet(p, (HttpContext ctx, string list) => Serve(cmweb, ctx, "guests", list ?? "default",
-                    () => Listed(cmweb, "guests", list ?? "default")));
+            foreach (var pms in new[] { concept, cmweb })
+                foreach (var p in new[] { "/" + pms.Name, "/" + pms.Name + "/{list}" })
+                    app.MapGet(p, (HttpContext ctx) =>
+                    {
+                        var list = ListSegment(ctx);
+                        return Serve(pms, ctx, "guests", list, () => Listed(pms, "guests", list));
+                    });
             MapLotusApi(app, lotus);
 
             foreach (var pms in new[] { erbon, silbeck, fo, lw, concept, cmweb, lotus })
@@ -168,7 +170,7 @@ namespace JalbeZo.Stubs
                 var user = Str(body, "username");
                 return Serve(s, ctx, "login", user, () => s.CheckLogin(user, Str(body, "password"))
                     ? new Reply(200, Obj(new JsonObject { ["BearerToken"] = s.Issue(user) }), user)
-                    : new Reply(401, Error("usuário ou senha inválidos"), body == null ? "body is not JSON" : user));
+                    : new Reply(401, Error("usuário ou senha inválidos"), body == null ? "body is not JSON" : "refused"));
             });
             app.MapGet("/erbon/hotel/{hotelId}/guest/inhouse", (HttpContext ctx, string hotelId) =>
                 Serve(s, ctx, "guests", hotelId, () => s.Bearer(ctx.Request) == null
@@ -184,7 +186,7 @@ namespace JalbeZo.Stubs
                 string id = ctx.Request.Query["client_id"], secret = ctx.Request.Query["client_secret"];
                 return Serve(s, ctx, "token", id, () =>
                 {
-                    if (!s.CheckLogin(id, secret)) return new Reply(401, Error("client_id ou client_secret inválido"));
+                    if (!s.CheckLogin(id, secret)) return new Reply(401, Error("client_id ou client_secret inválido"), "refused");
                     var token = s.Issue(id);
                     return new Reply(200, Obj(new JsonObject
                     {
@@ -223,7 +225,7 @@ namespace JalbeZo.Stubs
                 var user = Str(key, "Usuario");
                 return Serve(s, ctx, "token", user, () => s.CheckLogin(user, Str(key, "Senha"))
                     ? new Reply(200, Obj(new JsonObject { ["Token"] = new JsonObject { ["Token"] = s.Issue(user) } }), user)
-                    : new Reply(401, Error("usuário ou senha inválidos"), key == null ? "no KeyChave" : user));
+                    : new Reply(401, Error("usuário ou senha inválidos"), key == null ? "no KeyChave" : "refused"));
             });
             app.MapGet("/desbravador-fo/TIntegracaoTerceirosController/UHInternet", (HttpContext ctx) =>
             {
@@ -249,7 +251,7 @@ namespace JalbeZo.Stubs
                 var user = Str(body, "Usuario");
                 return Serve(s, ctx, "auth", user, () => s.CheckLogin(user, Str(body, "Senha"))
                     ? new Reply(200, Obj(new JsonObject { ["Token"] = s.Issue(user) }), user)
-                    : new Reply(401, Error("usuário ou senha inválidos"), body == null ? "body is not JSON" : user));
+                    : new Reply(401, Error("usuário ou senha inválidos"), body == null ? "body is not JSON" : "refused"));
             });
             app.MapGet("/desbravador-lw/Executar", (HttpContext ctx) =>
             {
@@ -271,24 +273,26 @@ namespace JalbeZo.Stubs
             foreach (var set in s.Sets)
                 foreach (var p in new[] { "/lotusapi", "/lotusapi/{list}" })
                 {
-                    app.MapGet($"{p}/{set}/update", (HttpContext ctx, string list) =>
-                        Serve(s, ctx, set + "-update", list ?? "default", () =>
+                    app.MapGet($"{p}/{set}/update", (HttpContext ctx) =>
+                    {
+                        var list = ListSegment(ctx);
+                        return Serve(s, ctx, set + "-update", list, () =>
                         {
-                            var key = ListKey(set, list ?? "default");
+                            var key = ListKey(set, list);
                             if (!s.Lists.TryGetValue(key, out var stored))
-                                return new Reply(404, Error($"nada para atualizar em {list ?? "default"}"));
-                            s.Published[key] = stored.Items.DeepClone().AsArray();
-                            return new Reply(200, Obj(new JsonObject { ["updated"] = stored.Items.Count }));
-                        }));
-                    app.MapGet($"{p}/{set}", (HttpContext ctx, string list) =>
-                        Serve(s, ctx, set, list ?? "default", () =>
-                        {
-                            var key = ListKey(set, list ?? "default");
-                            if (!s.Published.TryGetValue(key, out var items))
-                                return new Reply(404, Error($"{set} de {list ?? "default"} nunca atualizados"));
-                            return new Reply(200, Render(items, s.Lists.TryGetValue(key, out var st) ? st.Format : "array"),
-                                $"{items.Count} items");
-                        }));
+                                return new Reply(404, Error($"nada para atualizar em {list}"));
+                            s.Published[key] = new StoredList { Items = stored.Items.DeepClone().AsArray(), Format = stored.Format };
+                            return new Reply(200, Obj(new JsonObject { ["updated"] = stored.Items.Count }), $"{stored.Items.Count} items");
+                        });
+                    });
+                    app.MapGet($"{p}/{set}", (HttpContext ctx) =>
+                    {
+                        var list = ListSegment(ctx);
+                        return Serve(s, ctx, set, list, () =>
+                            s.Published.TryGetValue(ListKey(set, list), out var pub)
+                                ? new Reply(200, Render(pub.Items, pub.Format), $"{pub.Items.Count} items")
+                                : new Reply(404, Error($"{set} de {list} nunca atualizados")));
+                    });
                 }
         }
 
@@ -368,7 +372,7 @@ namespace JalbeZo.Stubs
                     {
                         ["key"] = key, ["format"] = stored?.Format, ["items"] = stored?.Items.DeepClone()
                     };
-                    if (s.Published.TryGetValue(k, out var pub)) o["published"] = pub.DeepClone();
+                    if (s.Published.TryGetValue(k, out var pub)) o["published"] = pub.Items.DeepClone();
                     return Results.Text(Obj(o), "application/json; charset=utf-8", Encoding.UTF8);
                 }
             });
@@ -424,6 +428,9 @@ namespace JalbeZo.Stubs
         };
 
         private static string ListKey(string set, string key) => set + "\n" + key;
+
+        // The optional {list} path segment of Concept Prime, CM Web and Lotus API URLs.
+        private static string ListSegment(HttpContext ctx) => ctx.Request.RouteValues["list"] as string ?? "default";
 
         private static string Obj(JsonNode node) => node.ToJsonString(Out);
 

@@ -18,8 +18,8 @@
 //   POST api/integration/accesses                                 Access -> stored, Id assigned, returns it
 //   PUT  api/integration/accesses/{id}                            Access -> replaces the stored fields, returns it
 //   POST api/integration/accesses/{id}/close                      -> Status = Closed (1), returns it
-//        (MikrotikLogin is always set by the server = the stored Login; PasswordChanged is set on update
-//         when the password differs from the stored one)
+//        (MikrotikLogin is always set by the server = the stored Login; PasswordChanged, "the guest changed the
+//         password on the portal", starts false and an update from the Integrator keeps the stored value)
 //   POST api/integration/account-statements                       [AccountStatement] -> replaces the caller's
 //   POST api/integration/pms/reservations?pmsType=<name|number>   [PmsReservationPayload] -> {"imported":n,"total":m}
 //        (kept when it has PmsReservationId and a guest with PmsGuestId; replaces the same id for that pmsType)
@@ -196,7 +196,7 @@ namespace JalbeZo.Stubs
                     if (index < 0) return Results.NotFound();
                     if (body == null || string.IsNullOrEmpty(body.Login)) return Results.BadRequest("Login is required");
                     body.Id = id; // every other field comes from the body; the server sets the last two
-                    body.PasswordChanged = body.Password != c.Accesses[index].Password;
+                    body.PasswordChanged = c.Accesses[index].PasswordChanged;
                     body.MikrotikLogin = body.Login;
                     c.Accesses[index] = body;
                     return JsonResult(body);
@@ -340,7 +340,7 @@ namespace JalbeZo.Stubs
                     foreach (var g in guests)
                     {
                         var guest = (JsonObject)g.DeepClone();
-                        if (guest["PmsType"] == null) guest["PmsType"] = pms;
+                        guest["PmsType"] = pms; // the pms type it is pending for
                         c.PendingExports.RemoveAll(p => p.PmsType == pms && SameGuest(p.Guest, guest));
                         c.PendingExports.Add(new PendingExport { PmsType = pms, Pending = true, Guest = guest });
                     }
