@@ -108,11 +108,21 @@ namespace RaldeNo.Services.Integrator
             if (company == null)
                 return null;
 
-            var controller = CreateController(company, ObjectFactory.GetInstance<IAccessRepository>());
-            if (controller != null)
-                controller.Initialize();
-            else
-                ErrorsLogger.LogError("Partida", "Sem integração de acessos para o PMS " + company.IntegrationConfiguration?.Pms + ".");
+            try
+            {
+                var controller = CreateController(company, ObjectFactory.GetInstance<IAccessRepository>());
+                if (controller != null)
+                    controller.Initialize();
+                else
+                    ErrorsLogger.LogError("Partida", "Sem integração de acessos para o PMS " + company.IntegrationConfiguration?.Pms + ".");
+            }
+            catch (Exception ex)
+            {
+                // Os repositórios REST criam o cliente no construtor: sem a URL (ou sem o bloco de configuração do
+                // PMS) a criação falha antes da checagem do Initialize. Registra e segue com os demais jobs.
+                ErrorsLogger.LogError("Partida", "Não foi possível iniciar a integração de acessos do PMS "
+                    + company.IntegrationConfiguration?.Pms + "; revise a configuração da empresa.", ex);
+            }
 
             var jobs = new HotelPmsJobs(
                 company,

@@ -429,7 +429,7 @@ namespace RaldeNo.Integration.Service.Integration
 
                     bool emailDiverge = !string.IsNullOrEmpty(cmAccess.Email) && !string.Equals(cmAccess.Email, access.Email, StringComparison.OrdinalIgnoreCase);
 
-                    if (Convert.ToInt32(cmAccess.Apartment) == access.Apartment && cmAccess.FullName.ToLower() == access.GuestName.ToLower() && !emailDiverge)
+                    if (Convert.ToInt32(cmAccess.Apartment) == access.Apartment && cmAccess.FullName.Trim().ToLower() == access.GuestName.ToLower() && !emailDiverge)
                     {
                         return;
                     }
