@@ -20,7 +20,7 @@ namespace RaldeNo.Services.Integrator.Integration.AccountStatementSources
                 V.PRECOUNITARIO AS price,
                 ( CASE WHEN I.VALOR IS NULL THEN L.VLRLANCAMENTO ELSE I.VALOR END ) AS totalValue,
                 L.DATALANCAMENTO AS data,
-                TO_CHAR(L.HORALANCAMENTO, 'hh24:mi') AS hora
+                CONVERT(VARCHAR(5), L.HORALANCAMENTO, 108) AS hora
             FROM
                 RESERVASFRONT R, MOVIMENTOHOSPEDES M, HOSPEDE H, TIPODEBCREDHOTEL T, CONTASFRONT CF
                 LEFT JOIN LANCAMENTOSFRONT L ON  (L.IDCONTA=CF.IDCONTA)
