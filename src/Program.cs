@@ -133,7 +133,7 @@ namespace RaldeNo.Services.Integrator
                 new FilePmsSyncCheckpoint(),
                 version);
             var gate = new SemaphoreSlim(1, 1);
-            var scope = "Empresa " + company.Id;
+            var scope = HotelRuntime.ScopeOf(company.Id);
             var periodicJobs = new List<PeriodicJob>
             {
                 new PeriodicJob(scope, "status", TimeSpan.Zero, TimeSpan.FromMilliseconds(IntegratorIntervals.StatusMs), jobs.PublishStatus, gate),

@@ -50,8 +50,13 @@ namespace RaldeNo.Services.Core
             Write("ERRO", title + " | " + message + (exception == null ? string.Empty : " | " + exception));
         }
 
-        internal static void WriteLine(string fileName, string line)
+        /// <summary>Grava "data tipo [escopo] mensagem" no console e em Logs/{log}-{data}.log.</summary>
+        internal static void WriteLine(string log, string kind, string message)
         {
+            var scope = _currentScope;
+            var fileName = string.Format("{0}-{1:yyyy-MM-dd}.log", log, DateTime.Now);
+            var line = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1}{2} {3}", DateTime.Now, kind,
+                string.IsNullOrEmpty(scope) ? string.Empty : " [" + scope + "]", message);
             lock (Sync)
             {
                 Console.WriteLine(line);
@@ -69,11 +74,7 @@ namespace RaldeNo.Services.Core
 
         private static void Write(string level, string message)
         {
-            var scope = _currentScope;
-            WriteLine(
-                string.Format("integrator-{0:yyyy-MM-dd}.log", DateTime.Now),
-                string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1}{2} {3}", DateTime.Now, level,
-                    string.IsNullOrEmpty(scope) ? string.Empty : " [" + scope + "]", message));
+            WriteLine("integrator", level, message);
         }
 
         private sealed class Scope : IDisposable

@@ -28,11 +28,7 @@ namespace RaldeNo.Services.Core
 
         private static void Write(string kind, string line)
         {
-            ErrorsLogger.WriteLine(
-                string.Format("lines-{0:yyyy-MM-dd}.log", DateTime.Now),
-                string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1}{2} {3}", DateTime.Now, kind,
-                    string.IsNullOrEmpty(ErrorsLogger.CurrentScope) ? string.Empty : " [" + ErrorsLogger.CurrentScope + "]",
-                    line));
+            ErrorsLogger.WriteLine("lines", kind, line);
         }
     }
 }
