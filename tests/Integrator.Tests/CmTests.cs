@@ -299,12 +299,25 @@ namespace Integrator.Tests
             Assert.Equal(CmOracleExportLock.MutexName(a), CmOracleExportLock.MutexName(b));
             Assert.Matches("^JalbeZoCmOracleExport_[0-9A-F]{32}$", CmOracleExportLock.MutexName(a));
 
+            Exception waited = null;
+            Action otherThread = () =>
+            {
+                // A thread of its own: the mutex is re-entrant for the thread that holds it.
+                var thread = new Thread(() =>
+                {
+                    try { CmOracleExportLock.Acquire(b, TimeSpan.FromMilliseconds(200)).Dispose(); waited = null; }
+                    catch (Exception ex) { waited = ex; }
+                });
+                thread.Start();
+                thread.Join();
+            };
             using (CmOracleExportLock.Acquire(a))
             {
-                var other = Task.Run(() => CmOracleExportLock.Acquire(b, TimeSpan.FromMilliseconds(200)));
-                Assert.Throws<TimeoutException>(() => other.GetAwaiter().GetResult());
+                otherThread();
+                Assert.IsType<TimeoutException>(waited);
             }
-            Task.Run(() => CmOracleExportLock.Acquire(b, TimeSpan.FromSeconds(2)).Dispose()).Wait();
+            otherThread();
+            Assert.Null(waited);
         }
 
         private static void DeleteJournal(int companyId)
