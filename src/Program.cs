@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -28,6 +29,8 @@ namespace RaldeNo.Services.Integrator
 
         public static int Main(string[] args)
         {
+            // Datas escritas e lidas no formato dos hotéis (dd/MM/yyyy): o processo roda em pt-BR.
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = new CultureInfo("pt-BR");
             var version = typeof(Program).Assembly.GetName().Version.ToString();
             var ini = new IniFile(Path.Combine(AppContext.BaseDirectory, "config.ini"));
             var hotels = Configure(ini);
