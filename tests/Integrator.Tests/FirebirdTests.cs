@@ -7,6 +7,7 @@ using RaldeNo.Services.Core;
 using RaldeNo.Services.Core.Entities;
 using RaldeNo.Services.Core.Repositories;
 using RaldeNo.Services.Integrator;
+using RaldeNo.Services.Integrator.Integration.AccountStatementSources;
 using RaldeNo.Services.Integrator.Integration.Controllers;
 using RaldeNo.Services.Integrator.Integration.Extractors;
 using RaldeNo.Services.Integrator.Services;
@@ -107,6 +108,18 @@ namespace Integrator.Tests
             }, statements.Select(s => s.Apartment + " " + s.GuestName + ": " + string.Join(" ", s.PointsOfSale.Select(p =>
                 p.Name + "[" + string.Join(", ", p.Items.Select(i =>
                     FormattableString.Invariant($"{i.Product} {i.Price} {i.Type} {i.DateTime:yyyy-MM-dd HH:mm}"))) + "]"))));
+        }
+
+        [Fact]
+        public void CheckinSourceKeepsItsConnectionWhenAnotherIsDisposed()
+        {
+            using var db = new FirebirdDatabase();
+            var company = new Company { IntegrationConfiguration = new IntegrationConfiguration { Pms = IntegrationPms.Checkin, ConnectionString = db.ConnectionString } };
+
+            using var first = new CheckinAccountStatementSource(company);
+            using (new CheckinAccountStatementSource(company)) { }
+
+            Assert.Equal(new[] { "102 ANA MARIA SOUZA", "205 BRUNO LIMA", "205 CARLA LIMA" }, first.Get().Select(s => s.Apartment + " " + s.GuestName));
         }
 
         [Theory]

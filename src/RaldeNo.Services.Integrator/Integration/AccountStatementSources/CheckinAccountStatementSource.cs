@@ -7,7 +7,7 @@ namespace RaldeNo.Services.Integrator.Integration.AccountStatementSources
 {
     public class CheckinAccountStatementSource : IAccountStatementSource, IDisposable
     {
-        private static FbConnection _connection;
+        private FbConnection _connection;
         private static string _command1 = @"select
                 cast(pr.apto as integer) as apartment,
                 pr.hospede_conta as accountGuest
@@ -69,10 +69,10 @@ namespace RaldeNo.Services.Integrator.Integration.AccountStatementSources
             return accountStatements;
         }
 
-        private static List<AccountStatement> _getAccountStatements()
+        private List<AccountStatement> _getAccountStatements()
         {
-            var cmd = new FbCommand(_command1, _connection);
-            var reader = cmd.ExecuteReader();
+            using var cmd = new FbCommand(_command1, _connection);
+            using var reader = cmd.ExecuteReader();
 
             var accountStatements = new List<AccountStatement>();
 
@@ -99,9 +99,9 @@ namespace RaldeNo.Services.Integrator.Integration.AccountStatementSources
             return accountStatements;
         }
 
-        private static List<AccountStatementPointOfSale> _getPointsOfSale(int apartment, string guestName)
+        private List<AccountStatementPointOfSale> _getPointsOfSale(int apartment, string guestName)
         {
-            var cmd = new FbCommand(_command2, _connection);
+            using var cmd = new FbCommand(_command2, _connection);
 
             cmd.Parameters.Add("APARTMENT", FbDbType.Integer);
             cmd.Parameters.Add("GUEST_NAME", FbDbType.Text);
@@ -109,7 +109,7 @@ namespace RaldeNo.Services.Integrator.Integration.AccountStatementSources
             cmd.Parameters[0].Value = apartment;
             cmd.Parameters[1].Value = guestName;
 
-            var reader = cmd.ExecuteReader();
+            using var reader = cmd.ExecuteReader();
 
             var pointsOfSale = new List<AccountStatementPointOfSale>();
 
@@ -124,9 +124,9 @@ namespace RaldeNo.Services.Integrator.Integration.AccountStatementSources
             return pointsOfSale;
         }
 
-        private static List<AccountStatementItem> _getItems(int apartment, string guestName, string pointOfSale)
+        private List<AccountStatementItem> _getItems(int apartment, string guestName, string pointOfSale)
         {
-            var cmd = new FbCommand(_command3, _connection);
+            using var cmd = new FbCommand(_command3, _connection);
 
             cmd.Parameters.Add("APARTMENT", FbDbType.Integer);
             cmd.Parameters.Add("GUEST_NAME", FbDbType.Text);
@@ -136,14 +136,14 @@ namespace RaldeNo.Services.Integrator.Integration.AccountStatementSources
             cmd.Parameters[1].Value = guestName;
             cmd.Parameters[2].Value = pointOfSale;
 
-            var reader = cmd.ExecuteReader();
+            using var reader = cmd.ExecuteReader();
 
             var items = new List<AccountStatementItem>();
 
             while (reader.Read())
             {
                 var product = reader["product"].ToString();
-                product = product.StartsWith("0") ? product.Substring(2) : product;
+                product = product.Length > 1 && product.StartsWith("0") ? product.Substring(2) : product;
 
                 items.Add(new AccountStatementItem()
                 {

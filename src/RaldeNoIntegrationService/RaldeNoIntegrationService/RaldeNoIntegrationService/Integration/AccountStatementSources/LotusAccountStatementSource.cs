@@ -7,7 +7,7 @@ namespace RaldeNo.Services.Integrator.Integration.AccountStatementSources
 {
     public class LotusAccountStatementSource : IAccountStatementSource, IDisposable
     {
-        private static FbConnection _connection;
+        private FbConnection _connection;
 
         public LotusAccountStatementSource(Company company)
         {
