@@ -165,6 +165,21 @@ namespace Integrator.Tests
             Assert.DoesNotContain("TO_CHAR", new SqlServerAccountStatement(new Company())._defaultSql);
         }
 
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void AccountStatementDefaultQueryDeclaresEachAliasOnce(bool sqlServer)
+        {
+            var sql = sqlServer ? new SqlServerAccountStatement(new Company())._defaultSql : CmNetAccountStatementSource.DefaultSql;
+            var from = sql.Substring(sql.IndexOf("FROM", StringComparison.Ordinal), sql.IndexOf("WHERE", StringComparison.Ordinal) - sql.IndexOf("FROM", StringComparison.Ordinal));
+            var aliases = System.Text.RegularExpressions.Regex.Matches(from, @"(?:FROM|JOIN|,)\s*\(?\s*\w+\s+(\w+)",
+                System.Text.RegularExpressions.RegexOptions.IgnoreCase).Select(m => m.Groups[1].Value.ToUpperInvariant()).ToList();
+
+            // R, M, H, T, CF, L, U, PH, C, I, D, V, P
+            Assert.Equal(13, aliases.Count);
+            Assert.Equal(aliases.Distinct(), aliases);
+        }
+
         [Fact]
         public void ReservationRowsGroupByHotelAndReservationWithThePrincipalAsLegacyGuest()
         {

@@ -6,6 +6,7 @@ using Oracle.ManagedDataAccess.Client;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 
 namespace RaldeNo.Services.Integrator.Integration.AccountStatementSources
@@ -30,7 +31,7 @@ namespace RaldeNo.Services.Integrator.Integration.AccountStatementSources
                 RESERVASFRONT R, MOVIMENTOHOSPEDES M, HOSPEDE H, TIPODEBCREDHOTEL T, CONTASFRONT CF
                 LEFT JOIN LANCAMENTOSFRONT L ON  (L.IDCONTA=CF.IDCONTA)
                 LEFT  OUTER JOIN USUARIOSISTEMA U ON (  L.IDUSUARIO=U.IDUSUARIO )
-                inner join PARAMHOTEL P ON (P.idhotel = L.idhotel AND P.idhotel=l.idhotel )
+                inner join PARAMHOTEL PH ON (PH.idhotel = L.idhotel AND PH.idhotel=l.idhotel )
                 LEFT  OUTER JOIN CONTASFRONT C ON (  L.IDHOTEL=C.IDHOTEL ) AND ( L.IDCONTAORIGEM=C.IDCONTA )AND ( L.IDCONTAORIGEM=C.IDCONTA) 
                 LEFT  OUTER JOIN IMPOSTOLANC I ON (  L.IDLANCAMENTO=I.IDLANCIMPOSTO ) AND ( L.IDLANCAMENTO=I.IDLANCAMENTO)  
                 LEFT  OUTER JOIN DETCAIXASPDV D ON (  L.IDNOTASPDV=D.IDNOTASPDV )      AND ( L.IDHOTEL=D.IDHOTEL)  
@@ -74,7 +75,7 @@ namespace RaldeNo.Services.Integrator.Integration.AccountStatementSources
                     {
                         return new AccountStatementItem()
                         {
-                            DateTime = DateTime.Parse(item.DateTime),
+                            DateTime = DateTime.Parse(item.DateTime, CultureInfo.InvariantCulture),
                             Price = item.Quantity > 0 ? item.Price : item.TotalValue,
                             Product = item.Product,
                             Type = item.TotalValue < 0 ? "C" : "D"
@@ -148,7 +149,7 @@ namespace RaldeNo.Services.Integrator.Integration.AccountStatementSources
                     entity.Price = reader.IsDBNull(6) ? 0 : Convert.ToDouble(reader.GetValue(6).ToString());
                     entity.TotalValue = reader.IsDBNull(7) ? 0 : Convert.ToDouble(reader.GetOracleDecimal(7).Value);
 
-                    var data = DateTime.Parse(reader.IsDBNull(8) ? "" : reader.GetValue(8).ToString()).ToString("dd/MM/yyyy");
+                    var data = DateTime.Parse(reader.IsDBNull(8) ? "" : reader.GetValue(8).ToString()).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                     var hora = reader.IsDBNull(9) ? "" : reader.GetValue(9);
 
                     entity.DateTime = string.Format("{0} {1}", data, hora);

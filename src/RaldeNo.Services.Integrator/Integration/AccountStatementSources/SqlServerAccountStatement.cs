@@ -3,6 +3,7 @@ using RaldeNo.Services.Integrator.Integration.Entities;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Linq;
 
 namespace RaldeNo.Services.Integrator.Integration.AccountStatementSources
@@ -25,7 +26,7 @@ namespace RaldeNo.Services.Integrator.Integration.AccountStatementSources
                 RESERVASFRONT R, MOVIMENTOHOSPEDES M, HOSPEDE H, TIPODEBCREDHOTEL T, CONTASFRONT CF
                 LEFT JOIN LANCAMENTOSFRONT L ON  (L.IDCONTA=CF.IDCONTA)
                 LEFT  OUTER JOIN USUARIOSISTEMA U ON (  L.IDUSUARIO=U.IDUSUARIO )
-                inner join PARAMHOTEL P ON (P.idhotel = L.idhotel AND P.idhotel=l.idhotel )
+                inner join PARAMHOTEL PH ON (PH.idhotel = L.idhotel AND PH.idhotel=l.idhotel )
                 LEFT  OUTER JOIN CONTASFRONT C ON (  L.IDHOTEL=C.IDHOTEL ) AND ( L.IDCONTAORIGEM=C.IDCONTA )AND ( L.IDCONTAORIGEM=C.IDCONTA) 
                 LEFT  OUTER JOIN IMPOSTOLANC I ON (  L.IDLANCAMENTO=I.IDLANCIMPOSTO ) AND ( L.IDLANCAMENTO=I.IDLANCAMENTO)  
                 LEFT  OUTER JOIN DETCAIXASPDV D ON (  L.IDNOTASPDV=D.IDNOTASPDV )      AND ( L.IDHOTEL=D.IDHOTEL)  
@@ -76,7 +77,7 @@ namespace RaldeNo.Services.Integrator.Integration.AccountStatementSources
                         Items = items.Where(y => y.PointOfSale == pointOfSale
                         ).Select(item => new AccountStatementItem
                         {
-                             DateTime = DateTime.Parse(item.DateTime),
+                             DateTime = DateTime.Parse(item.DateTime, CultureInfo.InvariantCulture),
                              Price = item.Quantity > 0 ? item.Price : item.TotalValue,
                              Product = item.Product,
                              Type = item.TotalValue < 0 ? "C" : "D"
@@ -123,7 +124,7 @@ namespace RaldeNo.Services.Integrator.Integration.AccountStatementSources
                                 TotalValue = sqlDataReader.IsDBNull(7) ? 0 : Convert.ToDouble(sqlDataReader.GetDecimal(7)),
                             };
 
-                            var date =  DateTime.Parse(sqlDataReader.IsDBNull(8) ? "" : sqlDataReader.GetValue(8).ToString()).ToString("dd/MM/yyyy");
+                            var date =  DateTime.Parse(sqlDataReader.IsDBNull(8) ? "" : sqlDataReader.GetValue(8).ToString()).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                             object time = (sqlDataReader.IsDBNull(9) ? "" : sqlDataReader.GetValue(9));
                             entity.DateTime = date + " " + time;
 
