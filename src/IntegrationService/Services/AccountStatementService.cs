@@ -42,13 +42,19 @@ namespace RaldeNo.Services.Integrator.Services
                     break;
             }
 
-            if (accountStatementSource != null)
+            try
             {
-                _accountStatementRepository.Update(accountStatementSource.Get());
+                if (accountStatementSource != null)
+                {
+                    _accountStatementRepository.Update(accountStatementSource.Get());
+                }
             }
-            if (accountStatementSource != null)
+            finally
             {
-                accountStatementSource.Dispose();
+                if (accountStatementSource != null)
+                {
+                    accountStatementSource.Dispose();
+                }
             }
         }
     }
