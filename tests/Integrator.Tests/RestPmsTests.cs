@@ -178,6 +178,55 @@ namespace Integrator.Tests
             Assert.Equal(Status.Closed, Accesses(standIn).Single(a => a.Id == after[12].Id).Status);
         }
 
+        // The web server's accesses keep to what the router really got: a change the router refuses, or one it can't be
+        // asked for, leaves the access as it was, and a guest who left stays open until the router lets the user go.
+        [Fact]
+        public void AccessesKeepInStepWithTheRouter()
+        {
+            using var standIn = new StandIn();
+            var controller = Start(standIn, "Erbon", standIn.MikrotikJson + ",", "Default", loginType: 1, passwordType: 3);
+            PutGuests(standIn, "Erbon", new Guest("101", "Ana Souza", 1, 11), new Guest("102", "Bruno Lima", 2, 12), new Guest("103", "Carla Dias", 3, 13));
+            Assert.True(Cycle(controller));
+            foreach (var user in new[] { "101", "102", "205" }) // 103 never logged in through the portal; 205 is someone else's
+                standIn.Post("admin/mikrotik/users", "{\"name\":\"" + user + "\",\"password\":\"x\"}");
+            Func<int, Access> access = guestId => Accesses(standIn).Single(a => a.AdditionalInformation.IdGuest == guestId);
+            Func<string[]> routerUsers = () => JArray.Parse(standIn.Get("admin/mikrotik/users")).Select(u => (string)u["name"]).OrderBy(u => u).ToArray();
+
+            PutGuests(standIn, "Erbon", new Guest("205", "Ana Souza", 1, 11), new Guest("102", "Bruno Lima", 2, 12), new Guest("104", "Carla Dias", 3, 13));
+            Assert.True(Cycle(controller));
+            Assert.Equal(("101", 101), (access(11).Login, access(11).Apartment)); // the router refused the name 205
+            Assert.Equal(("104", 104), (access(13).Login, access(13).Apartment));
+
+            ApplicationBootStrapper.Company.MikrotikConfiguration.Password = "errada";
+            PutGuests(standIn, "Erbon", new Guest("205", "Ana Souza", 1, 11), new Guest("104", "Carla Dias", 3, 13));
+            Assert.True(Cycle(controller));
+            Assert.Equal((Status.Open, "101"), (access(12).Status, access(11).Login));
+            Assert.Equal(new[] { "101", "102", "205" }, routerUsers());
+
+            ApplicationBootStrapper.Company.MikrotikConfiguration.Password = StandIn.RouterPassword;
+            Assert.True(Cycle(controller));
+            Assert.Equal(Status.Closed, access(12).Status);
+            Assert.Equal(new[] { "101", "205" }, routerUsers());
+        }
+
+        // A guest whose room comes without digits is left as it was; the other guests are still updated and closed.
+        [Fact]
+        public void RoomWithoutDigitsDoesNotStopTheCycle()
+        {
+            using var standIn = new StandIn();
+            var controller = Start(standIn, "Erbon");
+            PutGuests(standIn, "Erbon", new Guest("101", "Ana Souza", 1, 11), new Guest("102", "Bruno Lima", 2, 12), new Guest("103", "Carla Dias", 3, 13));
+            Assert.True(Cycle(controller));
+
+            PutGuests(standIn, "Erbon", new Guest("Suite", "Ana Souza", 1, 11), new Guest("104", "Carla Dias", 3, 13));
+            Assert.True(Cycle(controller));
+
+            var accesses = Accesses(standIn).ToDictionary(a => a.AdditionalInformation.IdGuest);
+            Assert.Equal((101, Status.Open), (accesses[11].Apartment, accesses[11].Status));
+            Assert.Equal(Status.Closed, accesses[12].Status);
+            Assert.Equal(104, accesses[13].Apartment);
+        }
+
         // Each repository's reading of its PMS answer: apartment digits, name splitting, ids, what it leaves out.
         [Theory]
         [InlineData("ConceptPrime", "{\"uh\":\"301\",\"hospede\":\"CHER \",\"id_reserva\":null,\"id_conta\":5,\"status_hospede\":\"CHECK-IN\"}", "301|cher||0|5")]

@@ -260,10 +260,10 @@ namespace RaldeNo.Integration.Service.Integration
                         access.Login = access.Apartment.ToString();
                         break;
                     case LoginPasswordType.Name:
-                        access.Login = entity.Name;
+                        access.Login = entity.Name.Split(' ').FirstOrDefault();
                         break;
                     case LoginPasswordType.Surname:
-                        access.Login = entity.Surname;
+                        access.Login = entity.Surname.Split(' ').FirstOrDefault();
                         break;
                     case LoginPasswordType.Cpf:
                         access.Login = GenerateRandomKey();
@@ -290,11 +290,11 @@ namespace RaldeNo.Integration.Service.Integration
                             access.Password = GenerateRandomKey();
                             break;
                         case LoginPasswordType.Name:
-                            access.Password = entity.Name;
+                            access.Password = entity.Name.Split(' ').FirstOrDefault();
                             break;
                         case LoginPasswordType.Surname:
                         case LoginPasswordType.Free:
-                            access.Password = entity.Surname;
+                            access.Password = entity.Surname.Split(' ').FirstOrDefault();
                             break;
                         case LoginPasswordType.Email:
                             access.Password = entity.Email;
@@ -305,7 +305,9 @@ namespace RaldeNo.Integration.Service.Integration
                     }
                 }
 
-                if (mikrotikService != null)
+                // Sem usuário no MikroTik (hóspede ainda não entrou pelo portal) só a base é atualizada;
+                // falha do MikroTik deixa a base como está, para nova tentativa no próximo ciclo.
+                if (mikrotikService != null && (userForAccess != null || !string.IsNullOrEmpty(mikrotikService.Error)))
                 {
                     try
                     {
@@ -324,10 +326,14 @@ namespace RaldeNo.Integration.Service.Integration
                             }
 
                             ErrorsLogger.Log($"*ACESSO NÃO ATUALIZADO: {entity.Name}");
+                            return;
                         }
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        ErrorsLogger.LogError(string.IsNullOrEmpty(mikrotikService.Error) ? ex.Message : mikrotikService.Error);
+                        ErrorsLogger.Log($"*ACESSO NÃO ATUALIZADO: {entity.Name}");
+                        return;
                     }
                 }
                 _accessRepository.Update(access);
@@ -429,7 +435,7 @@ namespace RaldeNo.Integration.Service.Integration
 
                     bool emailDiverge = !string.IsNullOrEmpty(cmAccess.Email) && !string.Equals(cmAccess.Email, access.Email, StringComparison.OrdinalIgnoreCase);
 
-                    if (Convert.ToInt32(cmAccess.Apartment) == access.Apartment && cmAccess.FullName.Trim().ToLower() == access.GuestName.ToLower() && !emailDiverge)
+                    if (int.TryParse(cmAccess.Apartment, out int apartment) && apartment == access.Apartment && cmAccess.FullName?.Trim().ToLower() == access.GuestName.ToLower() && !emailDiverge)
                     {
                         return;
                     }
@@ -444,6 +450,12 @@ namespace RaldeNo.Integration.Service.Integration
                     if (useMikrotik)
                     {
                         DeleteAccess(access, mikrotikService);
+
+                        // Não removido do MikroTik: o acesso segue aberto e a remoção é tentada no próximo ciclo
+                        if (access.Status != Status.Closed)
+                        {
+                            return;
+                        }
                     }
 
                     _accessRepository.Close(access.Id);

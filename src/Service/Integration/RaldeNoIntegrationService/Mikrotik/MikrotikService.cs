@@ -83,10 +83,11 @@ namespace RaldeNo.Integration.Service.Mikrotik
 
             if (userHotSpot != null)
             {
-                _linqToMk.Delete(userHotSpot);
+                return _linqToMk.Delete(userHotSpot);
             }
 
-            return true;
+            // nulo também quando a consulta ao MikroTik falhou
+            return string.IsNullOrEmpty(_linqToMk.Erro);
         }
 
         public bool RemoveUserInActiveList(string login)
@@ -95,10 +96,11 @@ namespace RaldeNo.Integration.Service.Mikrotik
 
             if (userHotSpotActive != null)
             {
-                _linqToMk.Delete(userHotSpotActive);
+                return _linqToMk.Delete(userHotSpotActive);
             }
 
-            return true;
+            // nulo também quando a consulta ao MikroTik falhou
+            return string.IsNullOrEmpty(_linqToMk.Erro);
         }
 
         public bool RemoveAllUserInActiveList(string login)
