@@ -227,6 +227,28 @@ namespace Integrator.Tests
             Assert.Equal(104, accesses[13].Apartment);
         }
 
+        // After six refused logins in a row the cycle gives up, and the next cycle logs in afresh.
+        [Theory]
+        [InlineData("Erbon")]
+        [InlineData("DesbravadorFrontOffice")]
+        public void RefusedLoginsAreTriedAgainNextCycle(string pms)
+        {
+            using var standIn = new StandIn();
+            var controller = Start(standIn, pms);
+            PutGuests(standIn, pms, new Guest("101", "Ana Souza", 1, 11));
+            Assert.True(Cycle(controller));
+
+            var admin = "admin/pms/" + Pmss[pms].Admin + "/";
+            standIn.Put(admin + "credentials", "{\"user\":\"u\",\"password\":\"outra\"}");
+            standIn.Post(admin + "expire-tokens", "{}");
+            Assert.False(Cycle(controller));
+
+            standIn.Put(admin + "credentials", "{\"user\":\"u\",\"password\":\"p\"}");
+            PutGuests(standIn, pms);
+            Assert.True(Cycle(controller));
+            Assert.Equal(Status.Closed, Accesses(standIn).Single().Status);
+        }
+
         // Each repository's reading of its PMS answer: apartment digits, name splitting, ids, what it leaves out.
         [Theory]
         [InlineData("ConceptPrime", "{\"uh\":\"301\",\"hospede\":\"CHER \",\"id_reserva\":null,\"id_conta\":5,\"status_hospede\":\"CHECK-IN\"}", "301|cher||0|5")]

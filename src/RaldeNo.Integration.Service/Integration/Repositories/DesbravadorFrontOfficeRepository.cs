@@ -82,6 +82,7 @@ namespace RaldeNo.Services.Integrator.Integration.Repositories
                     if ( this.UnauthorizedCount > 5 )
                     {
                         ErrorsLogger.LogError( $"Erro na integração com a Desbravador FrontOffice Hits. Tentou autenticar 5 vezes e não conseguiu" );
+                        this.UnauthorizedCount = 0;
                         return null;
                     }
                     this.UnauthorizedCount++;

@@ -55,6 +55,7 @@ namespace RaldeNo.Services.Integrator.Integration.Repositories
                 if (UnauthorizedCount > 5)
                 {
                     ErrorsLogger.LogError("Erro na integração com o pms Erbon. Tentou autenticar 5 vezes e não conseguiu");
+                    UnauthorizedCount = 0;
                     return null;
                 }
                 UnauthorizedCount++;
