@@ -249,6 +249,18 @@ namespace Integrator.Tests
             Assert.Equal(Status.Closed, Accesses(standIn).Single().Status);
         }
 
+        // A reservation guest without a name is read, and so are the others of the payload.
+        [Fact]
+        public void DesbravadorReservationGuestWithoutNameIsRead()
+        {
+            var reservation = JsonConvert.DeserializeObject<DesbravadorReservation>(
+                "{\"idreserva\":5,\"det\":[{\"nrquarto\":\"101\",\"hospedes\":[{\"idhospede\":7,\"nome\":null},{\"idhospede\":8,\"nome\":\" Ana Maria Souza \"}]}]}");
+
+            var guests = reservation.Details.Single().Guests;
+            Assert.Equal((7, null, null), (guests[0].IdGuest, guests[0].FullName, guests[0].Name));
+            Assert.Equal(("ana maria souza", "ana", "souza"), (guests[1].FullName, guests[1].Name, guests[1].Surname));
+        }
+
         // Each repository's reading of its PMS answer: apartment digits, name splitting, ids, what it leaves out.
         [Theory]
         [InlineData("ConceptPrime", "{\"uh\":\"301\",\"hospede\":\"CHER \",\"id_reserva\":null,\"id_conta\":5,\"status_hospede\":\"CHECK-IN\"}", "301|cher||0|5")]
@@ -260,6 +272,8 @@ namespace Integrator.Tests
         [InlineData("Erbon", "{\"IdBooking\":4,\"IdGuest\":8,\"RoomDescription\":\"Suite 12B\",\"GuestName\":\"  Pedro Alves \"}", "12|Pedro|Alves|4|8")]
         [InlineData("LotusApi", "{\"numres\":3,\"numapt\":12,\"sequencia\":1,\"datapar\":\"2000-01-01\",\"nome\":\"Saiu Ontem\"}", null)]
         [InlineData("AppHits", "{\"room\":\"B12\",\"name\":\" Ana Souza \",\"folioid\":1,\"entityid\":2}", "12|ana|souza|1|2")]
+        [InlineData("DesbravadorLightWeb", "{\"nroApto\":\"0305\",\"idhospedagemhospede\":45,\"nomeHospede\":null,\"idReserva\":9}", "0305|||9|45")]
+        [InlineData("Erbon", "{\"IdBooking\":5,\"IdGuest\":9,\"RoomDescription\":\"14\",\"GuestName\":null}", "14|||5|9")]
         public void RepositoryReadsItsPmsAnswer(string pms, string item, string expected)
         {
             using var standIn = new StandIn();

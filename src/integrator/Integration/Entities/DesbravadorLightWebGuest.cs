@@ -19,7 +19,7 @@ namespace RaldeNo.Services.Integrator.Integration.Entities
             get { return _fullName; }
             set
             {
-                _fullName = value.ToLower().Trim();
+                _fullName = value?.ToLower().Trim();
 
                 if (!string.IsNullOrEmpty(_fullName))
                 {

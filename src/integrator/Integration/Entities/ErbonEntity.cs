@@ -16,9 +16,9 @@ namespace RaldeNo.Services.Integrator.Integration.Entities
             get { return _guestName; }
             set
             {
-                _guestName = value.Trim();
+                _guestName = value?.Trim();
 
-                var nameSplited = _guestName.Split(' ');
+                var nameSplited = _guestName?.Split(' ') ?? new string[0];
 
                 if (nameSplited.Length > 0)
                 {
