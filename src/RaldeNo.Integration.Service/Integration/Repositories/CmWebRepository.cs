@@ -26,7 +26,7 @@ namespace RaldeNo.Services.Integrator.Integration.Repositories
                 return null;
             }
 
-            var guests = JsonConvert.DeserializeObject<ICollection<CmWebEntity>>( response.Content.StartsWith( "\"" ) ? response.Content.Substring( 1, response.Content.Length - 2 ).Replace( "\\", "" ) : response.Content );
+            var guests = JsonConvert.DeserializeObject<ICollection<CmWebEntity>>( response.Content.StartsWith( "\"" ) ? JsonConvert.DeserializeObject<string>( response.Content ) : response.Content );
 
             return guests.Select( guest => new IntegrationBaseEntity
             {

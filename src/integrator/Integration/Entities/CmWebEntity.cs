@@ -11,7 +11,7 @@ namespace RaldeNo.Services.Integrator.Integration.Entities
         public string Apartment
         {
             get { return _apartament; }
-            set { _apartament = Regex.Match(value.Trim(), @"\d+").Value; }
+            set { _apartament = Regex.Match(value?.Trim() ?? string.Empty, @"\d+").Value; }
         }
         [JsonProperty("PRIMEIRONOME")]
         public string Name { get; set; }
