@@ -12,7 +12,7 @@ namespace RaldeNo.Services.Integrator.Integration.Entities
         {
             get
             {
-                if (!string.IsNullOrEmpty(Apartment))
+                if (!string.IsNullOrEmpty(Apartment) && System.Text.RegularExpressions.Regex.IsMatch(Apartment, @"\d"))
                 {
                     return Convert.ToInt32(System.Text.RegularExpressions.Regex.Match(Apartment, @"\d+").Value);
                 }
@@ -27,9 +27,9 @@ namespace RaldeNo.Services.Integrator.Integration.Entities
             get { return _fullName; }
             set
             {
-                _fullName = value.Trim();
+                _fullName = value?.Trim();
 
-                var nameSplited = _fullName.Split(' ');
+                var nameSplited = _fullName?.Split(' ') ?? new string[0];
 
                 if (nameSplited.Length > 0)
                 {
