@@ -63,8 +63,8 @@ namespace RaldeNo.Services.Integrator.Integration.Controllers
             {
                 conn.Open();
 
-                var cmd = new FbCommand(query, conn);
-                var reader = cmd.ExecuteReader();
+                using var cmd = new FbCommand(query, conn);
+                using var reader = cmd.ExecuteReader();
 
                 var guestsAdded = new List<LotusEntity>();
 
@@ -74,7 +74,7 @@ namespace RaldeNo.Services.Integrator.Integration.Controllers
                     {
                         IdReservation = Convert.ToInt32(reader["reservationId"]),
                         IdGuest = Convert.ToInt32(reader["guestId"]),
-                        Apartment = Convert.ToInt32(Regex.Match(reader["apartment"].ToString(), @"\d+").Value),
+                        Apartment = int.TryParse(Regex.Match(reader["apartment"].ToString(), @"\d+").Value, out int apartment) ? apartment : 0,
                         FullName = reader["name"].ToString(),
                         StartDate = DateTime.Parse(reader["startDate"].ToString()),
                         EndDate = DateTime.Parse(reader["endDate"].ToString())
