@@ -1,6 +1,9 @@
 using System.Globalization;
 using System.IO;
+using System.Reflection;
 using Newtonsoft.Json;
+using RaldeNo.Integration.Service.Integration;
+using RaldeNo.Integration.Service.Integration.Controllers;
 using RaldeNo.Integration.Service.Integration.Entities;
 using RaldeNo.Integration.Service.Integration.Extractors;
 using RaldeNo.Integration.Service.Integration.Managers;
@@ -84,6 +87,25 @@ namespace Integrator.Tests
             Assert.Equal(101, Accesses(standIn)[0].Apartment);
             var lines = File.ReadAllText(Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Logs"), "lines-*.log").Max());
             Assert.Matches("RECEBIDA COM ERRO .*XYZ linha desconhecida", lines);
+        }
+
+        [Fact]
+        public void ReceiveFileStillHeldByThePmsIsKeptForTheNextReading()
+        {
+            using var standIn = new StandIn();
+            var folder = Hotel(standIn, "PmsOnly");
+            var file = Path.Combine(folder, "in", Program.TxtFileName);
+            File.WriteAllText(file, Cki("101", "Joao Silva", 2) + "\r\n", System.Text.Encoding.Latin1);
+            var controller = new TxtController(IntegrationPms.Txt, Path.Combine(folder, "in"), Path.Combine(folder, "out"), Program.TxtFileName, Program.TxtFileName);
+            var read = typeof(TxtController).GetMethod("ProcessReceiveFileIntegration", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            using (new FileStream(file, FileMode.Open, FileAccess.Write, FileShare.None))
+                read.Invoke(controller, null);
+            Assert.True(File.Exists(file));
+
+            read.Invoke(controller, null);
+            Assert.False(File.Exists(file));
+            Assert.Equal(101, Assert.Single(Accesses(standIn)).Apartment);
         }
 
         [Theory]

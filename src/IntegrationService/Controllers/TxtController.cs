@@ -69,6 +69,7 @@ namespace RaldeNo.Integration.Service.Integration.Controllers
         private void ProcessReceiveFileIntegration()
         {
             Stream streamReadFile = null;
+            bool fileRead = false;
 
             try
             {
@@ -76,9 +77,11 @@ namespace RaldeNo.Integration.Service.Integration.Controllers
 
                 if (File.Exists(fileName))
                 {
-                    streamReadFile = File.Open(fileName, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+                    // Exclusivo, mas podendo ser apagado ainda aberto (no Windows só com FileShare.Delete)
+                    streamReadFile = File.Open(fileName, FileMode.Open, FileAccess.ReadWrite, OperatingSystem.IsWindows() ? FileShare.Delete : FileShare.None);
 
                     string content = new StreamReader(streamReadFile, Encoding.GetEncoding("iso-8859-1")).ReadToEnd();
+                    fileRead = true;
                     string[] lines = content.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
 
                     ProcessReceivedLines(lines);
@@ -90,12 +93,14 @@ namespace RaldeNo.Integration.Service.Integration.Controllers
             }
             finally
             {
+                // Só apaga o arquivo lido, e antes de fechá-lo: nenhuma linha é acrescentada entre a leitura e a exclusão
                 if (streamReadFile != null)
                 {
+                    if (fileRead)
+                        DeleteReceivedFile();
+
                     streamReadFile.Close();
                 }
-
-                DeleteReceivedFile();
             }
         }
 
