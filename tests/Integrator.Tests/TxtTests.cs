@@ -259,6 +259,14 @@ namespace Integrator.Tests
             Assert.Equal(entity, new XmlExtractorType().ExtractEntity(line)?.GetType());
         }
 
+        [Theory]
+        [InlineData("")]
+        [InlineData("CK")]
+        public void LineShorterThanItsKindHasNoEntity(string line)
+        {
+            Assert.Null(new XmlExtractorType().ExtractEntity(line));
+        }
+
         [Fact]
         public void CheckinLineIsReadWithTheShippedLayout()
         {
@@ -266,6 +274,21 @@ namespace Integrator.Tests
 
             Assert.Equal(("0101", "Joao", "Silva", "João da Silva", 4321), (entity.Apto, entity.NomeHospede, entity.SobreNomeHospede, entity.NomeCompleto, entity.CodigoAcesso));
             Assert.Equal(DateTime.Today.AddDays(2), entity.DataSaida);
+        }
+
+        [Theory]
+        [InlineData("Silva Joao", "Joao", "Silva")]
+        [InlineData("Silva", "Silva", "Silva")]
+        public void CheckinNameIsReadWithTheSurnameFirstLayout(string name, string firstName, string surname)
+        {
+            var config = XmlConfig.Load();
+            config.GetConfigItem(IntegrationAction.CKI).LastNamePosition = 0;
+            var extractor = new XmlExtractorType();
+            typeof(XmlExtractorType).GetField("_XmlConfig", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(extractor, config);
+
+            var entity = (CheckinEntity)extractor.ExtractEntity(Cki("101", name, 2));
+
+            Assert.Equal((firstName, surname, name), (entity.NomeHospede, entity.SobreNomeHospede, entity.NomeCompleto));
         }
 
         [Theory]

@@ -42,6 +42,9 @@ namespace RaldeNo.Integration.Service.Integration.Extractors
                 return null;
             }
 
+            if (string.IsNullOrEmpty(line) || line.Length < 3)
+                return entity;
+
             if (line.Substring(0, 3) == "CHI" || line.Substring(0, 3) == "CKI" || line.Substring(0, 1) == "I")
             {
                 entity = ExtractCheckin(line);
@@ -218,7 +221,7 @@ namespace RaldeNo.Integration.Service.Integration.Extractors
             var arrayOfString = nomeCompleto.Split(' ');
 
             if (xmlConfig.LastNamePosition == 0)
-                return new string[2] { arrayOfString[1], arrayOfString[0] };
+                return new string[2] { arrayOfString.Length > 1 ? arrayOfString[1] : arrayOfString[0], arrayOfString[0] };
 
             return new string[2] { arrayOfString.First(), arrayOfString.Last() };
         }
