@@ -142,6 +142,16 @@ namespace Integrator.Tests
             Assert.Single(Accesses(standIn));
         }
 
+        [Fact]
+        public void CheckinWithoutApartmentNumberFailsAndAddsNothing()
+        {
+            using var standIn = new StandIn();
+            Hotel(standIn, "PmsOnly");
+
+            Assert.False(Process(Cki("ABC", "Joao Silva", 1)));
+            Assert.Empty(Accesses(standIn));
+        }
+
         [Theory]
         [InlineData("Default", "[]")]
         [InlineData("PmsOnly", "\"name\":\"101\"")]

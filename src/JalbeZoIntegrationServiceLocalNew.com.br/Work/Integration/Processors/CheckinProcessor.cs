@@ -19,8 +19,6 @@ namespace RaldeNo.Integration.Service.Integration.Processors
 
             var company = ApplicationBootStrapper.Company;
 
-            var apt = Convert.ToInt32(Regex.Match(checkinEntity.Apto, @"\d+").Value);
-
             if (checkinEntity.DataSaida.Date < DateTime.Now.Date)
             {
                 ErrorsLogger.Log("*ACESSO NÃO INSERIDO - Data do checkout deve ser maior que a data atual: " + line);
@@ -29,6 +27,7 @@ namespace RaldeNo.Integration.Service.Integration.Processors
 
             try
             {
+                var apt = Convert.ToInt32(Regex.Match(checkinEntity.Apto, @"\d+").Value);
                 var accessRepository = ObjectFactory.GetInstance<IAccessRepository>();
                 var access = new Services.Core.Entities.Access();
                 access.ConnectionPlanId = company.IntegrationConfiguration.ConnectionPlanId;
