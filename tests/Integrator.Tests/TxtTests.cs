@@ -111,7 +111,7 @@ namespace Integrator.Tests
         [Theory]
         [InlineData(1, 3, "101", "101", "silva")]     // Apartment / Surname
         [InlineData(2, 1, "0101", "joao", "101")]     // Name / Apartment
-        [InlineData(4, 5, "A101", "4321", "silva")]   // Code / FullName (the surname, as the processor does)
+        [InlineData(4, 5, "A101", "4321", "joão da silva")]   // Code / FullName
         [InlineData(0, 0, "101", null, null)]         // Generated / Generated: 4 digits
         public void CheckinAddsAccessWithCompanyLoginAndPasswordTypes(int loginType, int passwordType, string apto, string login, string password)
         {
@@ -169,18 +169,20 @@ namespace Integrator.Tests
             Assert.False(Process("CKO101   "));
         }
 
-        [Fact]
-        public void AltChangesNameEndDateAndCredentialsAndRemovesOldRouterUser()
+        [Theory]
+        [InlineData(3, "souza")]          // Surname
+        [InlineData(5, "pedro souza")]    // FullName
+        public void AltChangesNameEndDateAndCredentialsAndRemovesOldRouterUser(int passwordType, string password)
         {
             using var standIn = new StandIn();
-            Hotel(standIn, "Default", loginType: 2, passwordType: 3);
+            Hotel(standIn, "Default", loginType: 2, passwordType: passwordType);
             Process(Cki("101", "Joao Silva", 2));
             standIn.Post("admin/mikrotik/users", "{\"name\":\"joao\",\"password\":\"silva\"}");
 
             Assert.True(Process("ALT101   " + "Pedro Souza".PadRight(40) + Date(5)));
 
             var access = Assert.Single(Accesses(standIn));
-            Assert.Equal(("Pedro Souza", "pedro", "souza"), (access.GuestName, access.Login, access.Password));
+            Assert.Equal(("Pedro Souza", "pedro", password), (access.GuestName, access.Login, access.Password));
             Assert.Equal(DateTime.Today.AddDays(5).AddHours(12), access.EndDate);
             Assert.Equal("[]", standIn.Get("admin/mikrotik/users"));
         }

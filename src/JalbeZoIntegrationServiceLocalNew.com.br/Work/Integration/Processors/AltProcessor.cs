@@ -70,7 +70,7 @@ namespace RaldeNo.Integration.Service.Integration.Processors
                             break;
 
                         case LoginPasswordType.FullName:
-                            accessDb.Password = altEntity.SobreNomeHospede.ToLower();
+                            accessDb.Password = altEntity.NomeCompleto.ToLower();
                             break;
 
                         default:

@@ -86,7 +86,7 @@ namespace RaldeNo.Integration.Service.Integration.Processors
                         break;
 
                     case LoginPasswordType.FullName:
-                        access.Password = checkinEntity.SobreNomeHospede.ToLower();
+                        access.Password = checkinEntity.NomeCompleto.ToLower();
                         break;
 
                     default:
