@@ -51,7 +51,7 @@ namespace RaldeNo.Integration.Service.Integration.Processors
                     }
 
                     //atualiza login
-                    if (access.Login.Contains(oldApto.ToString()))
+                    if (access.Login == oldApto.ToString())
                     {
                         if (user != null)
                             user.name = ((string)(user.name)).Replace(oldApto.ToString(), newApto.ToString());
