@@ -274,6 +274,7 @@ namespace Integrator.Tests
         [InlineData("AppHits", "{\"room\":\"B12\",\"name\":\" Ana Souza \",\"folioid\":1,\"entityid\":2}", "12|ana|souza|1|2")]
         [InlineData("DesbravadorLightWeb", "{\"nroApto\":\"0305\",\"idhospedagemhospede\":45,\"nomeHospede\":null,\"idReserva\":9}", "0305|||9|45")]
         [InlineData("Erbon", "{\"IdBooking\":5,\"IdGuest\":9,\"RoomDescription\":\"14\",\"GuestName\":null}", "14|||5|9")]
+        [InlineData("LotusApi", "{\"numres\":6,\"numapt\":15,\"sequencia\":2,\"datapar\":\"2099-01-01\",\"nome\":null}", "15|||6|2")]
         public void RepositoryReadsItsPmsAnswer(string pms, string item, string expected)
         {
             using var standIn = new StandIn();

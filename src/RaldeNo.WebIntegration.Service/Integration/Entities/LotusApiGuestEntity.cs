@@ -18,7 +18,7 @@ namespace RaldeNo.Integration.Service.Integration.Entities
 
         [JsonProperty("nome")]
         public string FullName { get { return _fullName; }
-            set { _fullName = value.Trim(); var split = _fullName.Split(' ');
+            set { _fullName = value?.Trim(); var split = _fullName?.Split(' ') ?? new string[0];
                 if (split.Length > 0)
                 {
                     Name = split[0];
