@@ -124,11 +124,13 @@ namespace RaldeNo.Integration.Service.Mikrotik
         /// <summary>
         /// Lê as sentenças da resposta até o !done (ou !fatal). Cada sentença vem como uma string só, com as palavras
         /// emendadas, por exemplo "!re=.id=*3=name=teste", "!done=ret=*4" e "!fatal=not logged in".
+        /// Em words, quando dada, vão também as palavras de cada sentença, separadas (um valor pode conter '=').
         /// </summary>
-        public List<string> Read()
+        public List<string> Read(List<string[]> words = null)
         {
             List<string> sentences = new List<string>();
             StringBuilder sentence = new StringBuilder();
+            List<string> sentenceWords = new List<string>();
 
             while (true)
             {
@@ -137,6 +139,7 @@ namespace RaldeNo.Integration.Service.Mikrotik
                 if (length > 0)
                 {
                     string word = Encoding.UTF8.GetString(readBytes(length));
+                    sentenceWords.Add(word);
 
                     // palavras sem '=' (a mensagem do !fatal, por exemplo) ficam separadas por '=' como os atributos
                     if (sentence.Length > 0 && !word.StartsWith("="))
@@ -151,7 +154,9 @@ namespace RaldeNo.Integration.Service.Mikrotik
 
                 string text = sentence.ToString();
                 sentences.Add(text);
+                words?.Add(sentenceWords.ToArray());
                 sentence.Clear();
+                sentenceWords.Clear();
 
                 if (text.StartsWith("!done", StringComparison.OrdinalIgnoreCase) || text.StartsWith("!fatal", StringComparison.OrdinalIgnoreCase))
                     return sentences;

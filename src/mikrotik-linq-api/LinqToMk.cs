@@ -164,14 +164,15 @@ namespace RaldeNo.Integration.Service.Mikrotik
         ///     !done
         /// </summary>
         /// <param name="collection">Lista de strings da resposta da API</param>
+        /// <param name="words">As palavras de cada sentença da resposta, separadas como vieram (um valor pode conter '=')</param>
         /// <param name="session">Tipo de sessão/comando executado</param>
         /// <param name="error">Mensagem de erro, se houver</param>
-        internal static List<dynamic> ParseGetResponse(IEnumerable<string> collection, Session session, out string error)
+        internal static List<dynamic> ParseGetResponse(IEnumerable<string> collection, IEnumerable<string[]> words, Session session, out string error)
         {
             error = string.Empty;
             List<dynamic> lstResponse = new List<dynamic>();
 
-            foreach (string line in collection ?? Enumerable.Empty<string>())
+            foreach (var (line, sentence) in (collection ?? Enumerable.Empty<string>()).Zip(words))
             {
                 if (string.IsNullOrWhiteSpace(line) || line.StartsWith("!done", StringComparison.OrdinalIgnoreCase) || line.StartsWith("!empty", StringComparison.OrdinalIgnoreCase))
                     continue;
@@ -188,7 +189,7 @@ namespace RaldeNo.Integration.Service.Mikrotik
                     return new List<dynamic>();
                 }
 
-                List<string> tokens = line.Split('=').Where(x => !x.Contains("!re")).ToList();
+                List<string> tokens = sentence.Skip(1).Select(x => x.Split('=', 3)).Where(x => x.Length == 3).SelectMany(x => x.Skip(1)).ToList();
                 IDictionary<string, object> objWriteProperties = DynamicFactory.GetEx();
 
                 objWriteProperties.Add("Session", session);
@@ -256,7 +257,7 @@ namespace RaldeNo.Integration.Service.Mikrotik
             {
                 field = ".id";
 
-                foreach (string item in _fields.Where(x => !x.Contains("id")).ToList())
+                foreach (string item in _fields.Where(x => x != "id").ToList())
                 {
                     field += $",{fieldValidatePOST(item)}";
                 }
@@ -286,10 +287,11 @@ namespace RaldeNo.Integration.Service.Mikrotik
                 else
                     _mk.Send(command);
 
-                var listResponse = _mk.Read();
+                var words = new List<string[]>();
+                var listResponse = _mk.Read(words);
 
                 string parseError;
-                var list = ParseGetResponse(listResponse, _session, out parseError);
+                var list = ParseGetResponse(listResponse, words, _session, out parseError);
 
                 if (!string.IsNullOrWhiteSpace(parseError))
                 {
@@ -321,7 +323,7 @@ namespace RaldeNo.Integration.Service.Mikrotik
 
                 _mk.Send(command);
 
-                string[] reads = _mk.Read()[0].Split('=');
+                string[] reads = _mk.Read()[0].Split('=', 3);
 
                 if (reads[0].ToLower() == "!done")
                 {

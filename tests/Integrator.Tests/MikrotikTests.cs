@@ -56,6 +56,24 @@ namespace Integrator.Tests
         }
 
         [Fact]
+        public void PrintedValuesWithEqualsSignsAndFieldsNamedWithIdComeBackWhole()
+        {
+            using var standIn = new StandIn();
+            var router = (MikrotikService)Router(standIn, standIn.MikrotikJson);
+            standIn.Post("admin/mikrotik/users", "{\"name\":\"101\",\"password\":\"4321\",\"comment\":\"quarto=101 plano=2\"}");
+            standIn.Post("admin/mikrotik/active", "{\"user\":\"101\",\"idle-time\":\"5m\"}");
+
+            Assert.True(router.Initialize());
+            dynamic user = router.GetUser("101");
+            Assert.Equal("quarto=101 plano=2", (string)user.comment);
+            Assert.Equal("4321", (string)user.password);
+
+            dynamic active = router._linqToMk.Select("user", "idle_time").Where("user", "101").First(Session.UserActive);
+            Assert.Equal("5m", (string)active.idle_time);
+            router.Finalize();
+        }
+
+        [Fact]
         public void UsersWithUpTimeAreFilteredByTheRouterQuery()
         {
             using var standIn = new StandIn();
