@@ -84,8 +84,6 @@ namespace RaldeNo.Integration.Service.Mikrotik
 
             _action = Action.None;
 
-            _id = string.Empty;
-
             clearCommands();
 
             clearConditions();
@@ -116,7 +114,7 @@ namespace RaldeNo.Integration.Service.Mikrotik
         {
             var list = (IDictionary<string, object>)obj;
 
-            foreach (var o in list.Where(x => !x.Key.Contains("id")).Where(x => x.Key.ToUpper() != "Session".ToUpper()).ToList())
+            foreach (var o in list.Where(x => x.Key != "id").Where(x => x.Key.ToUpper() != "Session".ToUpper()).ToList())
             {
                 _commands.Add(o.Key, o.Value);
             }
@@ -531,6 +529,8 @@ namespace RaldeNo.Integration.Service.Mikrotik
 
         public bool Insert(dynamic obj)
         {
+            _id = string.Empty;
+
             convertDynamicToCommands(obj);
 
             _session = obj.Session;

@@ -1,8 +1,9 @@
 // Stands in for the hotel's MikroTik router (a device). A RouterOS API listener on 127.0.0.1:<port>: words with a
 // length prefix, a sentence ended by an empty word; the 6.43+ login (/login =name= =password=); hotspot users
-// (/ip/hotspot/user) and active sessions (/ip/hotspot/active) kept in memory; print (=.proplist=, ?= ?> ?< ?name ?-name
-// queries, ANDed), add (user; !done =ret=*ID), set (user), remove, reset-counters (user), answered with !re/!trap/!done
-// as RouterOS does. A command before a good login gets !fatal and the connection is closed.
+// (/ip/hotspot/user), user profiles (/ip/hotspot/user/profile) and active sessions (/ip/hotspot/active) kept in memory;
+// print (=.proplist=, ?= ?> ?< ?name ?-name queries, ANDed), add (user, profile; !done =ret=*ID), set (user, profile),
+// remove, reset-counters (user), answered with !re/!trap/!done as RouterOS does. A command before a good login gets
+// !fatal and the connection is closed.
 // Admin routes for a tester (JSON objects of RouterOS attribute names to strings, e.g. {".id":"*1","name":"101"}):
 //   GET /admin/mikrotik/users, POST /admin/mikrotik/users {"name":..,"password":..,...}  -> 201 the entry
 //   GET /admin/mikrotik/active, POST /admin/mikrotik/active {"user":..,"address":..,"mac-address":..} -> 201 the entry
@@ -51,6 +52,7 @@ namespace JalbeZo.Stubs
     {
         public const string Users = "/ip/hotspot/user";
         public const string Active = "/ip/hotspot/active";
+        public const string Profiles = "/ip/hotspot/user/profile";
 
         private readonly string _user;
         private readonly string _password;
@@ -58,7 +60,8 @@ namespace JalbeZo.Stubs
         private readonly Dictionary<string, List<Dictionary<string, string>>> _menus = new()
         {
             [Users] = new(),
-            [Active] = new()
+            [Active] = new(),
+            [Profiles] = new()
         };
         private readonly List<string[]> _commands = new();
         private int _nextId = 1;
@@ -67,6 +70,12 @@ namespace JalbeZo.Stubs
         {
             "name", "password", "profile", "comment", "server", "limit-uptime", "limit-bytes-in", "limit-bytes-out",
             "limit-bytes-total", "mac-address", "address", "email", "disabled"
+        };
+
+        private static readonly string[] ProfileParameters =
+        {
+            "name", "address-pool", "idle-timeout", "keepalive-timeout", "session-timeout", "shared-users", "rate-limit",
+            "status-autorefresh", "transparent-proxy", "add-mac-cookie", "mac-cookie-timeout", "address-list"
         };
 
         public MikrotikRouter(string user, string password)
@@ -134,6 +143,7 @@ namespace JalbeZo.Stubs
             string menu = words[0].Substring(0, Math.Max(slash, 0));
             string verb = words[0].Substring(slash + 1);
             var args = Attributes(words);
+            var parameters = menu == Profiles ? ProfileParameters : UserParameters;
 
             lock (_lock)
             {
@@ -153,11 +163,11 @@ namespace JalbeZo.Stubs
                         break;
 
                     case "add":
-                        if (args.Keys.FirstOrDefault(k => !UserParameters.Contains(k)) is string unknownAdd)
+                        if (args.Keys.FirstOrDefault(k => !parameters.Contains(k)) is string unknownAdd)
                             return Trap($"unknown parameter {unknownAdd}");
                         var error = CheckName(entries, args, null);
                         if (error != null) return Trap(error);
-                        var added = NewEntry(args);
+                        var added = menu == Profiles ? new Dictionary<string, string>(args) { [".id"] = $"*{_nextId++:X}" } : NewEntry(args);
                         entries.Add(added);
                         replies.Add(new[] { "!done", $"=ret={added[".id"]}" });
                         return replies;
@@ -177,7 +187,7 @@ namespace JalbeZo.Stubs
                         if (verb == "set")
                         {
                             var changes = args.Where(a => a.Key != ".id").ToList();
-                            if (changes.FirstOrDefault(a => !UserParameters.Contains(a.Key)).Key is string unknownSet)
+                            if (changes.FirstOrDefault(a => !parameters.Contains(a.Key)).Key is string unknownSet)
                                 return Trap($"unknown parameter {unknownSet}");
                             error = CheckName(entries, args, target);
                             if (error != null) return Trap(error);
@@ -191,7 +201,8 @@ namespace JalbeZo.Stubs
         }
 
         private static bool IsCommand(string menu, string verb) =>
-            verb == "print" || verb == "remove" || (menu == Users && verb is "add" or "set" or "reset-counters");
+            verb == "print" || verb == "remove" || (menu == Users && verb is "add" or "set" or "reset-counters") ||
+            (menu == Profiles && verb is "add" or "set");
 
         private static string CheckName(List<Dictionary<string, string>> entries, Dictionary<string, string> args, Dictionary<string, string> target)
         {

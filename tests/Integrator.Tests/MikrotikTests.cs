@@ -74,6 +74,27 @@ namespace Integrator.Tests
         }
 
         [Fact]
+        public void InsertKeepsEveryFieldAndTheNewRouterId()
+        {
+            using var standIn = new StandIn();
+            var router = (MikrotikService)Router(standIn, standIn.MikrotikJson);
+            var newUser = new IntegratorByTimer(null).CreateUserForMikrotik(new Access { Login = "101silva", Password = "1234", Apartment = 101, ConnectionPlanId = 2 });
+            dynamic profile = DynamicFactory.Get(Session.UserProfile);
+            profile.name = "hospede";
+            profile.idle_timeout = "5m";
+
+            Assert.True(router.Initialize());
+            Assert.True(router.InsertUser(newUser));
+            Assert.Equal((string)((dynamic)router.GetUser("101silva")).id, router._linqToMk.GetLastId());
+
+            Assert.True(router._linqToMk.Insert(profile));
+            dynamic saved = router._linqToMk.Where("name", "hospede").First(Session.UserProfile);
+            Assert.Equal("5m", (string)saved.idle_timeout);
+            Assert.Equal((string)saved.id, router._linqToMk.GetLastId());
+            router.Finalize();
+        }
+
+        [Fact]
         public void UsersWithUpTimeAreFilteredByTheRouterQuery()
         {
             using var standIn = new StandIn();
