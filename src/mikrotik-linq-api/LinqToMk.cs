@@ -126,7 +126,7 @@ namespace RaldeNo.Integration.Service.Mikrotik
             {
                 var items = (IDictionary<string, object>)obj;
 
-                _commands.Add(item, items.Where(x => x.Key == item).First().Value);
+                _commands[item] = items.Where(x => x.Key == item).First().Value;
             }
         }
 

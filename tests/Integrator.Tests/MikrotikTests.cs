@@ -95,6 +95,23 @@ namespace Integrator.Tests
         }
 
         [Fact]
+        public void FieldChangedTwiceIsSentOnceWithItsLastValue()
+        {
+            using var standIn = new StandIn();
+            var router = (MikrotikService)Router(standIn, standIn.MikrotikJson);
+            standIn.Post("admin/mikrotik/users", "{\"name\":\"101\",\"password\":\"a\"}");
+
+            Assert.True(router.Initialize());
+            dynamic user = router.GetUser("101");
+            user.password = "b";
+            user.password = "c";
+
+            Assert.True(router.UpdateUser(user));
+            Assert.True(router.ExistUserAtInterface("101", "c"));
+            router.Finalize();
+        }
+
+        [Fact]
         public void UsersWithUpTimeAreFilteredByTheRouterQuery()
         {
             using var standIn = new StandIn();
