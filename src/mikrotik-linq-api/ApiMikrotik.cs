@@ -60,6 +60,11 @@ namespace RaldeNo.Integration.Service.Mikrotik
                     _client.Close();
                     throw new TimeoutException($"Tempo esgotado ao conectar no MikroTik {address}:{port}.");
                 }
+                catch (SocketException)
+                {
+                    _client.Close();
+                    throw;
+                }
             }
 
             _stream = _client.GetStream();

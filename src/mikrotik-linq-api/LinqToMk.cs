@@ -388,7 +388,7 @@ namespace RaldeNo.Integration.Service.Mikrotik
             try
             {
                 _connected = false;
-                _mk.Close();
+                _mk?.Close();
             }
             finally
             {

@@ -173,6 +173,9 @@ namespace RaldeNo.Integration.Service.Mikrotik
         {
             var user = _linqToMk.Where("name", userName).First(Session.User);
 
+            if (user == null)
+                return false;
+
             user.password = password;
 
             return _linqToMk.Update(user);
@@ -203,6 +206,8 @@ namespace RaldeNo.Integration.Service.Mikrotik
         public InternetStatus GetInternetStatus()
         {
             var netWatches = _linqToMk.First(Session.ToolNetwatch);
+            if (netWatches == null)
+                return InternetStatus.None;
             return netWatches.status.ToString().ToLower() == "up" ? InternetStatus.Up : InternetStatus.Down;
         }
 
