@@ -20,5 +20,13 @@ namespace Integrator.Tests
             Assert.Equal(ReleaseGate.ExitCode(ReleaseVerdict.Bloqueado), ReleaseGate.ResolveProcessExitCode(false, true, false, false, true));
             Assert.Equal(ReleaseGate.ExitCode(ReleaseVerdict.Bloqueado), ReleaseGate.ResolveProcessExitCode(false, false, false, false, false));
         }
+
+        [Fact]
+        public void DiagnosticThatRanIsBlockedByAnotherFailure()
+        {
+            Assert.Equal(0, ReleaseGate.ResolveProcessExitCode(true, false, false, false, false));
+            Assert.Equal(ReleaseGate.ExitCode(ReleaseVerdict.Bloqueado), ReleaseGate.ResolveProcessExitCode(true, false, false, false, true));
+            Assert.Equal(ReleaseGate.ExitCode(ReleaseVerdict.Bloqueado), ReleaseGate.ResolveProcessExitCode(true, false, false, true, true));
+        }
     }
 }

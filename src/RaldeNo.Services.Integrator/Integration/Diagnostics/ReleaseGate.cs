@@ -63,7 +63,7 @@ namespace RaldeNo.Services.Integrator.Integration.Diagnostics
                 return ExitCode(ReleaseVerdict.Bloqueado);
             }
 
-            return ExitCode(FromFlags(diagnosticError, diagnosticWarning));
+            return ExitCode(FromFlags(diagnosticError || anyOtherError, diagnosticWarning));
         }
     }
 }
