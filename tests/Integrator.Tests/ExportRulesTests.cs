@@ -1,3 +1,6 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using RaldeNo.Services.Core;
 using RaldeNo.Services.Integrator.Integration.Diagnostics;
 using RaldeNo.Services.Integrator.Integration.Entities;
 using RaldeNo.Services.Integrator.Integration.Extractors;
@@ -17,6 +20,26 @@ namespace Integrator.Tests
             Assert.Equal("Temporary", GuestExportFailure.Category(new TimeoutException(), null));
             Assert.Equal("Unknown", GuestExportFailure.Category(new Exception("ORA-00942: table does not exist"), null));
             Assert.Equal("ORA-00942", GuestExportFailure.Code(new Exception("x", new Exception("ORA-00942: y")), "FALLBACK"));
+        }
+
+        [Theory]
+        [InlineData(202, PmsExportAckDelivery.Delivered)]
+        [InlineData(410, PmsExportAckDelivery.Delivered)]
+        [InlineData(404, PmsExportAckDelivery.Rejected)]
+        public void AckAcceptedOrAlreadyTakenIsDelivered(int status, PmsExportAckDelivery expected)
+        {
+            var backend = WebApplication.Create(new[] { "--urls", "http://127.0.0.1:0" });
+            backend.MapPost("/api/integration/pms/guests/export-ack", () => Results.StatusCode(status));
+            backend.StartAsync().GetAwaiter().GetResult();
+            try
+            {
+                var credential = new InternalApiCredential { BaseUrl = backend.Urls.Single(), CompanyId = 1, Password = "senha" };
+                Assert.Equal(expected, PmsExportAckClient.DeliverAck(credential, 2, new PmsExportAckPayload { ReservationId = 11 }, "c1"));
+            }
+            finally
+            {
+                backend.DisposeAsync().AsTask().GetAwaiter().GetResult();
+            }
         }
 
         [Fact]

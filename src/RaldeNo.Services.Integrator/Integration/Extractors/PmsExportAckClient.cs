@@ -45,8 +45,8 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
         }
 
         /// <summary>
-        /// Posts the ack and classifies the outcome: delivered on 200, rejected
-        /// on 400/404, and to be retried later on any other status or failure.
+        /// Posts the ack and classifies the outcome: delivered on 200, 202 or 410 (an ack
+        /// already taken), rejected on 400/404, and to be retried later on any other status or failure.
         /// </summary>
         public static PmsExportAckDelivery DeliverAck(
             InternalApiCredential credential,
@@ -64,7 +64,9 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
                 IRestResponse response = client.Execute(request);
 
                 int statusCode = response == null ? 0 : (int)response.StatusCode;
-                if (response == null || response.StatusCode != HttpStatusCode.OK)
+                bool delivered = response != null && (response.StatusCode == HttpStatusCode.OK
+                    || response.StatusCode == HttpStatusCode.Accepted || response.StatusCode == HttpStatusCode.Gone);
+                if (!delivered)
                 {
                     ErrorsLogger.LogError("PmsExportAckClient", string.Format(
                         "[GuestExport][{0}] ACK rejeitado | Endpoint={1} Status={2} Duração={3}ms RespostaSanitizada={4}",
@@ -77,15 +79,16 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
                 else
                 {
                     ErrorsLogger.Log(string.Format(
-                        "[GuestExport][{0}] ACK aceito | ReservaId={1} GuestRegistrationId={2} | Endpoint={3} Status=200 Duração={4}ms",
+                        "[GuestExport][{0}] ACK aceito | ReservaId={1} GuestRegistrationId={2} | Endpoint={3} Status={4} Duração={5}ms",
                         correlationId ?? "(sem-correlationId)",
                         ack.ReservationId,
                         ack.GuestRegistrationId,
                         relativeUri,
+                        statusCode,
                         ElapsedMilliseconds(startedAt)));
                 }
 
-                if (response != null && response.StatusCode == HttpStatusCode.OK)
+                if (delivered)
                 {
                     return PmsExportAckDelivery.Delivered;
                 }
