@@ -209,6 +209,8 @@ namespace Integrator.Tests
         [InlineData("5", "5.0", null, null, null, null, false, true, "---:5.0")]
         [InlineData("5", "5", null, null, "5", null, false, true, "C-M:")]
         [InlineData("5", "5", "5", null, null, null, false, false, "---:5")]
+        [InlineData("5", "5", null, "5", null, "8", true, false, "-UM:8")]
+        [InlineData("5", "5", null, "5", null, "8", false, false, "--M:8")]
         [InlineData(null, null, null, null, null, "8", true, false, "-UM:8")]
         [InlineData("0", null, null, "8", null, "8", false, false, "---:")]
         [InlineData("abc", null, null, null, null, null, false, true, "C-M:")]

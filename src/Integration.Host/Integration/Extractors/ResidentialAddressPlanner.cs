@@ -32,7 +32,8 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
             var hasIdentifiableResidentialData = hasAddressData || hasPhone;
 
             if (HasUsablePmsId(residentialPointer) && HasUsablePmsId(ownedAddressId)
-                && SamePmsId(residentialPointer, ownedAddressId))
+                && SamePmsId(residentialPointer, ownedAddressId)
+                && !(HasUsablePmsId(residentialByTypeId) && IsShared(ownedAddressId, commercialPointer, billingPointer, deliveryPointer)))
             {
                 if (IsShared(ownedAddressId, commercialPointer, billingPointer, deliveryPointer))
                 {
@@ -90,7 +91,7 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
                    decimal.Parse(right.Trim(), CultureInfo.InvariantCulture);
         }
 
-        private static bool IsShared(
+        internal static bool IsShared(
             string addressId,
             string commercialPointer,
             string billingPointer,

@@ -800,7 +800,8 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
 
             string existingTyped = null;
             if (!ResidentialAddressPlanner.HasUsablePmsId(pointers.Residential)
-                || !ResidentialAddressPlanner.HasUsablePmsId(existingResidential))
+                || !ResidentialAddressPlanner.HasUsablePmsId(existingResidential)
+                || ResidentialAddressPlanner.IsShared(existingResidential, pointers.Commercial, pointers.Billing, pointers.Delivery))
             {
                 existingTyped = QueryScalar(connection, transaction, "FindResidentialAddressByType", @"
                     SELECT IDENDERECO
