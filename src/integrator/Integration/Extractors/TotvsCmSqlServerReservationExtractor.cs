@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Data.SqlClient;
+using System.Transactions;
 using RaldeNo.Services.Core.Entities;
 using RaldeNo.Services.Integrator.Integration.Entities;
 
@@ -197,6 +198,8 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
             var checkInText = guest.CheckInExpected.HasValue ? guest.CheckInExpected.Value.ToString("yyyy-MM-dd") : null;
             var checkOutText = guest.CheckOutExpected.HasValue ? guest.CheckOutExpected.Value.ToString("yyyy-MM-dd") : null;
 
+            using (var scope = new TransactionScope(TransactionScopeOption.Required,
+                new TransactionOptions { IsolationLevel = System.Transactions.IsolationLevel.ReadCommitted }))
             using (var conn = new SqlConnection(_company.IntegrationConfiguration.ConnectionString))
             {
                 conn.Open();
@@ -356,22 +359,22 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
                 }
 
                 // historicoestada — UPDATE in place; INSERT when missing
-                var existingHist = QueryScalar(conn, "SELECT TOP 1 idhistoricoestada FROM historicoestada WHERE idhospede = @id",
+                var existingHist = QueryScalar(conn, "SELECT TOP 1 idhistoricoestada FROM historicoestada WHERE idhospede = @id ORDER BY idhistoricoestada DESC",
                     "@id", guest.PmsGuestId);
                 if (existingHist != null)
                 {
                     ExecuteNonQuery(conn, @"
-                        UPDATE TOP (1) historicoestada SET
+                        UPDATE historicoestada SET
                             coduh            = @coduh,
                             datachegprevista = CONVERT(DATE, @datachegprevista),
                             datapartprevista = CONVERT(DATE, @datapartprevista),
                             statusestada     = @status
-                        WHERE idhospede = @idhospede",
+                        WHERE idhistoricoestada = @idhistoricoestada",
                         SqlParam("@coduh",            guest.RoomNumber),
                         SqlParam("@datachegprevista", checkInText),
                         SqlParam("@datapartprevista", checkOutText),
                         SqlParam("@status",           guest.ReservationStatusCode.ToString()),
-                        SqlParam("@idhospede",        guest.PmsGuestId));
+                        SqlParam("@idhistoricoestada", existingHist));
                 }
                 else
                 {
@@ -408,6 +411,8 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
                         SqlParam("@iddocumento",  guest.DocumentTypePmsCode?.ToString()),
                         SqlParam("@numdocumento", OnlyDigits(guest.DocumentNumber)));
                 }
+
+                scope.Complete();
             }
         }
 
