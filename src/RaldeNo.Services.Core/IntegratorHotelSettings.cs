@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace RaldeNo.Services.Core
@@ -21,7 +22,7 @@ namespace RaldeNo.Services.Core
             var settings = new IntegratorHotelSettings();
             foreach (var setting in ini.GetSection(Section))
             {
-                if (setting.Key == "MaxParallelHotels")
+                if (string.Equals(setting.Key, "MaxParallelHotels", StringComparison.OrdinalIgnoreCase))
                 {
                     int max;
                     if (int.TryParse(setting.Value, out max) && max > 0)

@@ -153,7 +153,10 @@ namespace RaldeNo.Services.Integrator.MultiHotel
 			}
 
 			timer?.Dispose();
-			_idle.WaitOne(TimeSpan.FromSeconds(30));
+			if (_idle.WaitOne(TimeSpan.FromSeconds(30)))
+			{
+				_idle.Dispose();
+			}
 		}
 	}
 }

@@ -57,7 +57,7 @@ namespace RaldeNo.Services.Integrator.Integration.Diagnostics
             if (guests == null || guests.Count == 0)
             {
                 if (payload.Guest != null &&
-                    !string.IsNullOrWhiteSpace(payload.PmsGuestId ?? payload.Guest.PmsGuestId))
+                    (!string.IsNullOrWhiteSpace(payload.PmsGuestId) || !string.IsNullOrWhiteSpace(payload.Guest.PmsGuestId)))
                     return null;
 
                 return "sem hóspede com identificador estável";

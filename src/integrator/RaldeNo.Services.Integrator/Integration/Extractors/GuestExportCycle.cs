@@ -84,7 +84,7 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
             string resource = string.Format(
                 "api/integration/pms/guests/pending-export?pmsType={0}", (int)pms);
             if (exportCycle.HasValue)
-                resource += "&exportCycle=" + exportCycle.Value + "&integratorVersion=" + Uri.EscapeDataString(integratorVersion);
+                resource += "&exportCycle=" + exportCycle.Value + "&integratorVersion=" + Uri.EscapeDataString(integratorVersion ?? string.Empty);
             var request = new RestSharp.RestRequest(resource, RestSharp.Method.GET);
             var response = client.Execute(request);
 
