@@ -69,9 +69,9 @@ namespace RaldeNo.Integration.Service.Mikrotik
         /// </summary>
         public bool RemoveCookie(string user, string mac)
         {
-            foreach (var bindTable in _linqToMk.Where("user", user).Where("mac-address", mac).ToList(Session.UserCookie))
+            foreach (var cookie in _linqToMk.Where("user", user).Where("mac-address", mac).ToList(Session.UserCookie))
             {
-                _linqToMk.Delete(bindTable);
+                _linqToMk.Delete(cookie);
             }
 
             return true;
@@ -205,10 +205,10 @@ namespace RaldeNo.Integration.Service.Mikrotik
 
         public InternetStatus GetInternetStatus()
         {
-            var netWatches = _linqToMk.First(Session.ToolNetwatch);
-            if (netWatches == null)
+            var netwatch = _linqToMk.First(Session.ToolNetwatch);
+            if (netwatch == null)
                 return InternetStatus.None;
-            return netWatches.status.ToString().ToLower() == "up" ? InternetStatus.Up : InternetStatus.Down;
+            return netwatch.status.ToString().ToLower() == "up" ? InternetStatus.Up : InternetStatus.Down;
         }
 
         public object Execute(string[] command)
