@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Dynamic;
 using System.Linq;
 using RaldeNo.Services.Core;
 
@@ -201,7 +200,7 @@ namespace RaldeNo.Integration.Service.Mikrotik
                     tokens.RemoveRange(0, 2);
                 }
 
-                dynamic eo = (ExpandoObject)objWriteProperties;
+                dynamic eo = objWriteProperties;
                 eo.UpdateList = new List<string>();
 
                 // Rastreia quais propriedades foram alteradas no comando atual
@@ -445,9 +444,7 @@ namespace RaldeNo.Integration.Service.Mikrotik
 
             try
             {
-                var list = sendCommandGET();
-
-                return list;
+                return sendCommandGET();
             }
             catch (Exception e)
             {
@@ -463,9 +460,7 @@ namespace RaldeNo.Integration.Service.Mikrotik
         {
             try
             {
-                var ret = sendCommandGET(command);
-
-                return ret;
+                return sendCommandGET(command);
             }
             catch (Exception e)
             {
