@@ -26,9 +26,9 @@ namespace RaldeNo.Services.Integrator.MultiHotel
 				StaggerStep = TimeSpan.FromSeconds(e2eOverride.HasValue ? 1 : 3),
 				RetryInterval = interval(5 * 60 * 1000),
 				ReconcileInterval = interval(IntegratorIntervals.ReconcileMs()),
-				StatusInterval = TimeSpan.FromMinutes(10),
-				AccountStatementInterval = interval(5 * 60 * 1000),
-				ReservationImportInterval = interval(2 * 60 * 1000),
+				StatusInterval = TimeSpan.FromMilliseconds(IntegratorIntervals.StatusMs),
+				AccountStatementInterval = interval(IntegratorIntervals.AccountStatementMs),
+				ReservationImportInterval = interval(IntegratorIntervals.ReservationImportMs),
 				GuestExportInterval = interval(IntegratorIntervals.GuestExportMs())
 			};
 		}
