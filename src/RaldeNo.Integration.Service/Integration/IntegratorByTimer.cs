@@ -19,7 +19,7 @@ namespace RaldeNo.Integration.Service.Integration
 {
     public class IntegratorByTimer : IIntegratorByTimer, IBillingController
     {
-        // SL-10 (M2): SerializaÃ§Ã£o do log de integraÃ§Ã£o â escritores concorrentes da mesma mÃ¡quina.
+        // SL-10 (M2): Serialização do log de integração — escritores concorrentes da mesma máquina.
         private static readonly object IntegrationLogLock = new object();
 
         private readonly IAccessRepository _accessRepository;
@@ -27,9 +27,9 @@ namespace RaldeNo.Integration.Service.Integration
 
         /// <summary>
         /// Company explicitamente configurada (ex.: <see cref="RaldeNo.Integration.Service.Integration.Cinnamon.IntegratorByTimerCinnamon.ConfigureCompany"/>).
-        /// Quando nula, a Company do host em execuÃ§Ã£o Ã© resolvida na hora (por requisiÃ§Ã£o, via
-        /// <see cref="IntegrationCompany"/>) â nunca armazenada estÃ¡ticamente na instÃ¢ncia, evitando
-        /// que um host multi-instÃ¢ncia carregue uma Company obsoleta.
+        /// Quando nula, a Company do host em execução é resolvida na hora (por requisição, via
+        /// <see cref="IntegrationCompany"/>) — nunca armazenada estáticamente na instância, evitando
+        /// que um host multi-instância carregue uma Company obsoleta.
         /// </summary>
         private readonly Company _company;
 
@@ -69,7 +69,7 @@ namespace RaldeNo.Integration.Service.Integration
 
         public void LogLine(string type, string line)
         {
-            //grava o log na pasta de integraÃ§Ã£o do ambiente, nÃ£o usa o shared path do banco
+            //grava o log na pasta de integração do ambiente, não usa o shared path do banco
             string path = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Integracao");
 
             if (Directory.Exists(path) == false)
@@ -316,8 +316,8 @@ namespace RaldeNo.Integration.Service.Integration
 
                         if (!mikrotikService.UpdateUser(userForAccess))
                         {
-                            // Invisibilidade de falha do MT ficava sÃ³ no arquivo de log â
-                            // agora tambÃ©m reporta ao painel pwr.
+                            // Invisibilidade de falha do MT ficava só no arquivo de log —
+                            // agora também reporta ao painel pwr.
                             string mtError = (mikrotikService as MikrotikService)?.Error;
 
                             if (!string.IsNullOrEmpty(mtError))
@@ -446,7 +446,7 @@ namespace RaldeNo.Integration.Service.Integration
 
                 deletedAccesses.ForEach(access =>
                 {
-                    // SL-19/SL-33: executor por ambiente â sem MK em OPEN/SIMULATE
+                    // SL-19/SL-33: executor por ambiente — sem MK em OPEN/SIMULATE
                     if (useMikrotik)
                     {
                         DeleteAccess(access, mikrotikService);
