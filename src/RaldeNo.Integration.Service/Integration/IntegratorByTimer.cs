@@ -19,7 +19,7 @@ namespace RaldeNo.Integration.Service.Integration
 {
     public class IntegratorByTimer : IIntegratorByTimer, IBillingController
     {
-        // SL-10 (M2): Serialização do log de integração — escritores concorrentes da mesma máquina.
+        // Serialização do log de integração — escritores concorrentes da mesma máquina.
         private static readonly object IntegrationLogLock = new object();
 
         private readonly IAccessRepository _accessRepository;
@@ -80,7 +80,7 @@ namespace RaldeNo.Integration.Service.Integration
             string fullPath = $"{DateTime.Now:dd_MM_yyyy}.txt";
             fullPath = Path.Combine(path, fullPath);
 
-            // SL-16: classifica a origem do registro quando existe um scope (job de integração)
+            // classifica a origem do registro quando existe um scope (job de integração)
             string scope = ErrorsLogger.CurrentScope;
             string scopePrefix = string.IsNullOrEmpty(scope) ? string.Empty : $"[{scope}] ";
 
@@ -446,7 +446,7 @@ namespace RaldeNo.Integration.Service.Integration
 
                 deletedAccesses.ForEach(access =>
                 {
-                    // SL-19/SL-33: executor por ambiente — sem MK em OPEN/SIMULATE
+                    // executor por ambiente — sem MK em OPEN/SIMULATE
                     if (useMikrotik)
                     {
                         DeleteAccess(access, mikrotikService);

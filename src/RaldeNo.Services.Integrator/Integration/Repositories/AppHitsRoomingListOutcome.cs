@@ -1,7 +1,7 @@
 namespace RaldeNo.Services.Integrator.Integration.Repositories
 {
     /// <summary>
-    /// Rooming-list handoff result (CONTRACTS.md §6.10, D-022). The orchestrator steps are
+    /// Rooming-list handoff result. The orchestrator steps are
     /// independent: an JalbeZo failure does not skip the already-fetched App.Hits step.
     /// </summary>
     public enum AppHitsRoomingListOutcome
