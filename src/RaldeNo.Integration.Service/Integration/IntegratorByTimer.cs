@@ -414,34 +414,34 @@ namespace RaldeNo.Integration.Service.Integration
                                                                                     && guest.IdGuest == currentAccess.AdditionalInformation.IdGuest))
                                     .ToList();
 
-                newAccesses.ForEach(access =>
+                newAccesses.ForEach(guest =>
                 {
-                    if (AddAccess(access))
+                    if (AddAccess(guest))
                     {
-                        LogLine("CHECKIN", $"IdReserva: {access.IdReservation} - Apartamento: {access.Apartment} - Nome: {access.Name} - Sobrenome: {access.Surname} - Email: {access.Email}");
+                        LogLine("CHECKIN", $"IdReserva: {guest.IdReservation} - Apartamento: {guest.Apartment} - Nome: {guest.Name} - Sobrenome: {guest.Surname} - Email: {guest.Email}");
                     }
                 });
 
-                updatedAccesses.ForEach(cmAccess =>
+                updatedAccesses.ForEach(guest =>
                 {
                     Access access = currentAccesses.FirstOrDefault(x => x.AdditionalInformation != null
-                                    && x.AdditionalInformation.IdReservation == cmAccess.IdReservation
-                                    && x.AdditionalInformation.IdGuest == cmAccess.IdGuest);
+                                    && x.AdditionalInformation.IdReservation == guest.IdReservation
+                                    && x.AdditionalInformation.IdGuest == guest.IdGuest);
 
                     if (access == null)
                     {
                         return;
                     }
 
-                    bool emailDiverge = !string.IsNullOrEmpty(cmAccess.Email) && !string.Equals(cmAccess.Email, access.Email, StringComparison.OrdinalIgnoreCase);
+                    bool emailDiverge = !string.IsNullOrEmpty(guest.Email) && !string.Equals(guest.Email, access.Email, StringComparison.OrdinalIgnoreCase);
 
-                    if (int.TryParse(cmAccess.Apartment, out int apartment) && apartment == access.Apartment && cmAccess.FullName?.Trim().ToLower() == access.GuestName.ToLower() && !emailDiverge)
+                    if (int.TryParse(guest.Apartment, out int apartment) && apartment == access.Apartment && guest.FullName?.Trim().ToLower() == access.GuestName.ToLower() && !emailDiverge)
                     {
                         return;
                     }
 
-                    UpdateAccess(cmAccess, access, mikrotikService);
-                    LogLine("ALTERAÇÃO", $"IdReserva: {cmAccess.IdReservation} - Apartamento: {cmAccess.Apartment} - Nome: {cmAccess.Name} - Sobrenome: {cmAccess.Surname} - Email: {cmAccess.Email}");
+                    UpdateAccess(guest, access, mikrotikService);
+                    LogLine("ALTERAÇÃO", $"IdReserva: {guest.IdReservation} - Apartamento: {guest.Apartment} - Nome: {guest.Name} - Sobrenome: {guest.Surname} - Email: {guest.Email}");
                 });
 
                 deletedAccesses.ForEach(access =>

@@ -72,7 +72,7 @@ namespace RaldeNo.Integration.Service.Integration.Controllers
                     var guests = new System.Collections.Generic.List<IntegrationBaseEntity>();
                     while (reader.Read())
                     {
-                        var it = new IntegrationBaseEntity()
+                        var guest = new IntegrationBaseEntity()
                         {
                             IdReservation = Convert.ToInt32(reader.GetDecimal(0)),
                             Apartment = reader.GetString(1),
@@ -82,9 +82,9 @@ namespace RaldeNo.Integration.Service.Integration.Controllers
                             FullName = reader.GetString(2) + " " + reader.GetString(3)
                         };
 
-                        try { it.Email = reader.GetString(5); } catch { }
+                        try { guest.Email = reader.GetString(5); } catch { }
 
-                        guests.Add(it);
+                        guests.Add(guest);
                     }
 
                     return guests;
