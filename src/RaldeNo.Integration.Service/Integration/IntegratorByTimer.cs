@@ -61,7 +61,7 @@ namespace RaldeNo.Integration.Service.Integration
 
             userForAccess.name = access.Login;
             userForAccess.password = access.Password;
-            userForAccess.profile = (int)access.ConnectionPlanId;
+            userForAccess.profile = access.ConnectionPlanId;
             userForAccess.comment = $"Acesso - Apto: {access.Apartment} - DataHora: {DateTime.Now:dd-MM-yyyy HH:mm:ss}";
 
             return userForAccess;
@@ -318,7 +318,7 @@ namespace RaldeNo.Integration.Service.Integration
                         {
                             // Invisibilidade de falha do MT ficava só no arquivo de log —
                             // agora também reporta ao painel pwr.
-                            string mtError = (mikrotikService as MikrotikService)?.Error;
+                            string mtError = mikrotikService.Error;
 
                             if (!string.IsNullOrEmpty(mtError))
                             {
@@ -355,8 +355,7 @@ namespace RaldeNo.Integration.Service.Integration
 
             try
             {
-                IEnumerable<IntegrationBaseEntity> guests = fetchGuests();
-                pmsGuests = guests?.ToList();
+                pmsGuests = fetchGuests()?.ToList();
             }
             catch (Exception ex)
             {

@@ -98,9 +98,7 @@ namespace RaldeNo.Services.Integrator.Integration.Repositories
             }
 
 
-            var model = JsonConvert.DeserializeObject<List<DesbravadorLightWebGuest>>( response.Content );
-
-            return model;
+            return JsonConvert.DeserializeObject<List<DesbravadorLightWebGuest>>( response.Content );
         }
         #endregion
     }
