@@ -30,7 +30,7 @@ namespace RaldeNo.Services.Integrator.Services
             {
                 return ms;
             }
-            if (string.Equals(Environment.GetEnvironmentVariable("JALBEZO_MIKROTIK_NOOP"), "1", StringComparison.Ordinal))
+            if (string.Equals(Environment.GetEnvironmentVariable(RaldeNo.Integration.Service.Mikrotik.MikrotikFactory.NoOpEnvironmentVariable), "1", StringComparison.Ordinal))
             {
                 return 5000;
             }
