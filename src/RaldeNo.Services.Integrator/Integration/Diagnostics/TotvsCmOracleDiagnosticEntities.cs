@@ -264,31 +264,31 @@ namespace RaldeNo.Services.Integrator.Integration.Diagnostics
 		private static DiagnosticGuestRow ReadGuest(OracleDataReader reader)
 		{
 			var documentNumber = SafeString(reader, 9);
-			var fixedPhone = SafeString(reader, 13);
-			var mainPhone = SafeString(reader, 14);
-			var chargeAddressType = SafeInt64(reader, 16);
-			var fixedResidentialAddressType = SafeInt64(reader, 17);
+			var cellularPhone = SafeString(reader, 13);
+			var anyPhone = SafeString(reader, 14);
+			var residentialAddressId = SafeInt64(reader, 16);
+			var validResidentialAddressCount = SafeInt64(reader, 17);
 			SafeInt64(reader, 18);
-			var fixedResidentialAddress = SafeInt64(reader, 20);
-			var mainResidentialAddress = SafeInt64(reader, 21);
-			var fixedResidentialPhone = SafeInt64(reader, 22);
-			var residentialAddressType = SafeInt64(reader, 23);
+			var commercialAddressId = SafeInt64(reader, 20);
+			var billingAddressId = SafeInt64(reader, 21);
+			var cellularPhoneCount = SafeInt64(reader, 22);
+			var residentialTypeAddressCount = SafeInt64(reader, 23);
 
 			AddressPointerState pointer;
-			if (!chargeAddressType.HasValue || chargeAddressType.Value <= 0)
+			if (!residentialAddressId.HasValue || residentialAddressId.Value <= 0)
 			{
 				pointer = AddressPointerState.Absent;
 			}
 			else
 			{
-				pointer = fixedResidentialAddressType.GetValueOrDefault() > 0
+				pointer = validResidentialAddressCount.GetValueOrDefault() > 0
 					? AddressPointerState.Valid
 					: AddressPointerState.Broken;
 			}
 			var sharedPointer = pointer == AddressPointerState.Valid &&
-				chargeAddressType.HasValue &&
-				((fixedResidentialAddress.HasValue && fixedResidentialAddress.Value == chargeAddressType.Value) ||
-				 (mainResidentialAddress.HasValue && mainResidentialAddress.Value == chargeAddressType.Value));
+				residentialAddressId.HasValue &&
+				((commercialAddressId.HasValue && commercialAddressId.Value == residentialAddressId.Value) ||
+				 (billingAddressId.HasValue && billingAddressId.Value == residentialAddressId.Value));
 
 			return new DiagnosticGuestRow
 			{
@@ -305,13 +305,13 @@ namespace RaldeNo.Services.Integrator.Integration.Diagnostics
 				DocumentTypePmsCode = SafeInt(reader, 10),
 				Birthdate = SafeDate(reader, 11),
 				Email = SafeString(reader, 12),
-				Phone = !string.IsNullOrWhiteSpace(fixedPhone) ? fixedPhone : mainPhone,
-				PhoneFromCellular = !string.IsNullOrWhiteSpace(fixedPhone),
+				Phone = !string.IsNullOrWhiteSpace(cellularPhone) ? cellularPhone : anyPhone,
+				PhoneFromCellular = !string.IsNullOrWhiteSpace(cellularPhone),
 				HotelId = SafeString(reader, 15),
 				ResidentialPointer = pointer,
-				HasResidentialTypeMatch = residentialAddressType.GetValueOrDefault() > 0,
+				HasResidentialTypeMatch = residentialTypeAddressCount.GetValueOrDefault() > 0,
 				ResidentialSharedWithOtherPurpose = sharedPointer,
-				HasCellularPhoneLine = fixedResidentialPhone.GetValueOrDefault() > 0
+				HasCellularPhoneLine = cellularPhoneCount.GetValueOrDefault() > 0
 			};
 		}
 
