@@ -301,14 +301,14 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
         protected override ResolvedPmsIds ExportGuestToPms(PmsGuestExportPayload guest)
         {
             _exportInProgress = true;
-            Exception result = null;
+            Exception failure = null;
             try
             {
                 return ExportGuestTransaction(guest);
             }
             catch (Exception ex)
             {
-                result = ex;
+                failure = ex;
                 throw;
             }
             finally
@@ -316,7 +316,7 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
                 foreach (var innerException in _exportExceptions)
                 {
                     var alreadyIncluded = false;
-                    for (var current = result; current != null; current = current.InnerException)
+                    for (var current = failure; current != null; current = current.InnerException)
                     {
                         if (ReferenceEquals(current, innerException))
                         {
@@ -344,7 +344,7 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
             using (var connection = OpenConnection("ExportGuest"))
             {
                 OracleTransaction transaction = null;
-                var rolledBack = false;
+                var transactionEnded = false;
                 var committed = false;
                 try
                 {
@@ -386,7 +386,7 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
                         {
                             Rollback(transaction, "hóspede PMS não encontrado");
                         }
-                        rolledBack = true;
+                        transactionEnded = true;
                         return null;
                     }
 
@@ -404,7 +404,7 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
                     {
                         committed = true;
                         transaction.Commit();
-                        rolledBack = true;
+                        transactionEnded = true;
                         ErrorsLogger.Log(string.Format(
                             "[GuestExport][{0}] Commit Oracle concluído | ReservaId={1} GuestRegistrationId={2} | Duração={3}ms",
                             CurrentCorrelationIdOrFallback(),
@@ -415,18 +415,18 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
 
                     if (_exportSettings.IsPreview)
                     {
-                        rolledBack = true;
+                        transactionEnded = true;
                     }
 
                     return ids;
                 }
                 catch (Exception ex)
                 {
-                    if (!_exportSettings.IsPreview && !rolledBack && transaction != null)
+                    if (!_exportSettings.IsPreview && !transactionEnded && transaction != null)
                     {
                         Rollback(transaction, "erro na exportação");
                     }
-                    if (committed && !rolledBack)
+                    if (committed && !transactionEnded)
                     {
                         throw new PmsWriteUncertainException(ex);
                     }
