@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using Oracle.ManagedDataAccess.Client;
+using RaldeNo.Services.Integrator.Integration.Extractors;
 
 namespace RaldeNo.Services.Integrator.Integration.Diagnostics
 {
@@ -188,10 +189,10 @@ namespace RaldeNo.Services.Integrator.Integration.Diagnostics
 			}
 
 			var batchNumber = 0;
-			for (var offset = 0; offset < ids.Count; offset += 1000)
+			for (var offset = 0; offset < ids.Count; offset += TotvsCmOracleSyncAdapter.ReservationDetailBatchSize)
 			{
 				batchNumber++;
-				var batch = ids.Skip(offset).Take(1000).ToList();
+				var batch = ids.Skip(offset).Take(TotvsCmOracleSyncAdapter.ReservationDetailBatchSize).ToList();
 				var binds = string.Join(",", Enumerable.Range(0, batch.Count).Select(i => ":reservationId" + i));
 				var stopwatch = Stopwatch.StartNew();
 				using (var command = CreateCommand(TotvsCmOracleDiagnosticSql.FormatSampleDetails(binds)))

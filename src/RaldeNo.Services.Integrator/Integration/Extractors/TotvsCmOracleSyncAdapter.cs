@@ -1012,7 +1012,7 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
             var id = FindCountry(connection, transaction, safeName);
             if (id != null)
             {
-                ids.AddDiscovered(0, localId.Value, id);
+                ids.AddDiscovered(LocalityKindCountry, localId.Value, id);
                 LogLocality("REUSE_BY_NORMALIZED_NAME", "PAIS", id);
                 return id;
             }
@@ -1030,7 +1030,7 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
                     id = FindCountry(connection, transaction, safeName);
                     if (id != null)
                     {
-                        ids.AddDiscovered(0, localId.Value, id);
+                        ids.AddDiscovered(LocalityKindCountry, localId.Value, id);
                         LogLocality("REUSE_AFTER_UNIQUE_CONFLICT", "PAIS", id);
                         return id;
                     }
@@ -1038,7 +1038,7 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
                 throw new LocalityCreationException("Country", name, ex);
             }
 
-            ids.AddDiscovered(0, localId.Value, newId);
+            ids.AddDiscovered(LocalityKindCountry, localId.Value, newId);
             LogLocality("INSERT", "PAIS", newId);
             return newId;
         }
@@ -1076,7 +1076,7 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
                 ids.CodEstado = existingCode == null ? null : existingCode.Trim();
                 if (localId != null)
                 {
-                    ids.AddDiscovered(1, localId.Value, existingId);
+                    ids.AddDiscovered(LocalityKindState, localId.Value, existingId);
                 }
                 LogLocality("REUSE_" + matchSource, "ESTADO", existingId);
                 return;
@@ -1110,7 +1110,7 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
                         ids.CodEstado = existingCode == null ? null : existingCode.Trim();
                         if (localId != null)
                         {
-                            ids.AddDiscovered(1, localId.Value, recheckId);
+                            ids.AddDiscovered(LocalityKindState, localId.Value, recheckId);
                         }
                         LogLocality("REUSE_AFTER_UNIQUE_CONFLICT_" + matchSource, "ESTADO", recheckId);
                         return;
@@ -1123,7 +1123,7 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
             ids.CodEstado = codEstado == null ? null : codEstado.Trim();
             if (localId != null)
             {
-                ids.AddDiscovered(1, localId.Value, newId);
+                ids.AddDiscovered(LocalityKindState, localId.Value, newId);
             }
             LogLocality("INSERT", "ESTADO", newId);
         }
@@ -1202,7 +1202,7 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
             {
                 if (localId != null)
                 {
-                    ids.AddDiscovered(2, localId.Value, existing);
+                    ids.AddDiscovered(LocalityKindCity, localId.Value, existing);
                 }
                 LogLocality("REUSE_BY_NORMALIZED_NAME", "CIDADES", existing);
                 return existing;
@@ -1226,7 +1226,7 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
                     {
                         if (localId != null)
                         {
-                            ids.AddDiscovered(2, localId.Value, existing);
+                            ids.AddDiscovered(LocalityKindCity, localId.Value, existing);
                         }
                         LogLocality("REUSE_AFTER_UNIQUE_CONFLICT", "CIDADES", existing);
                         return existing;
@@ -1237,7 +1237,7 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
 
             if (localId != null)
             {
-                ids.AddDiscovered(2, localId.Value, id);
+                ids.AddDiscovered(LocalityKindCity, localId.Value, id);
             }
             LogLocality("INSERT", "CIDADES", id);
             return id;
@@ -1274,7 +1274,7 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
             {
                 if (localId != null)
                 {
-                    ids.AddDiscovered(3, localId.Value, id);
+                    ids.AddDiscovered(LocalityKindProfession, localId.Value, id);
                 }
                 LogLocality("REUSE", "PROFISS", id);
                 return id;
@@ -1304,7 +1304,7 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
                     {
                         if (localId != null)
                         {
-                            ids.AddDiscovered(3, localId.Value, id);
+                            ids.AddDiscovered(LocalityKindProfession, localId.Value, id);
                         }
                         LogLocality("REUSE_AFTER_UNIQUE_CONFLICT", "PROFISS", id);
                         return id;
@@ -1316,7 +1316,7 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
 
             if (localId != null)
             {
-                ids.AddDiscovered(3, localId.Value, newId);
+                ids.AddDiscovered(LocalityKindProfession, localId.Value, newId);
             }
             LogLocality("INSERT", "PROFISS", newId);
             return newId;
