@@ -55,7 +55,7 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
             string correlationId)
         {
             DateTime startedAt = DateTime.UtcNow;
-            string relativeUri = string.Format("api/integration/pms/guests/export-ack?pmsType={0}", (int)pmsType);
+            string relativeUri = string.Format("api/integration/pms/guests/export-ack?pmsType={0}", pmsType);
             try
             {
                 var client = credential.CreateClient();
