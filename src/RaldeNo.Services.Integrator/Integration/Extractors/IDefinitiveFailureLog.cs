@@ -2,7 +2,7 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
 {
     /// <summary>
     /// Persists a durable record of a reservation import that exhausted its retry window and
-    /// needs operator intervention (gap/reconciliation work). Implementations must not throw:
+    /// needs operator intervention. Implementations must not throw:
     /// a logging failure must never mask or abort the import outcome.
     /// </summary>
     public interface IDefinitiveFailureLog

@@ -1,7 +1,7 @@
 namespace RaldeNo.Services.Integrator.Integration.Extractors
 {
     /// <summary>
-    /// Delivery verdict implementations return to the exporter (MVP-OP-005/T-014). Defined in
+    /// Delivery verdict implementations return to the exporter. Defined in
     /// this file, not Api, so PMS adapters and plugins can depend on it without referencing the
     /// JalbeZo API layer. Idempotent treatment (410) lives inside the implementation: callers only
     /// ever see Delivered, Rejected, or RetryLater.
@@ -10,7 +10,7 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
     {
         /// <summary>Export arrived and was not a duplicate (202, or 410 Gone on a repeated request).</summary>
         Delivered = 0,
-        /// <summary>Definitive refusal; the adapter owns the dead-letter side effects (MVP-OP-005).</summary>
+        /// <summary>Definitive refusal; the adapter owns the dead-letter side effects.</summary>
         Rejected,
         /// <summary>Guidance/RetryAfter system fault; mark for postponed retry without dead-lettering.</summary>
         RetryLater

@@ -6,17 +6,17 @@ namespace RaldeNo.Services.Integrator.Integration.Interfaces
 {
     /// <summary>
     /// PMS-side counterpart to <see cref="IReservationImportApi"/> (host→JalbeZo on POST);
-    /// this abstraction is the JalbeZo→host half for the TOTVS CM Oracle plugin T-043
+    /// this abstraction is the JalbeZo→host half for the TOTVS CM Oracle plugin
     /// (<c>ShapeSyncedDataForPms=2</c>, <c>PmsType=7</c>).
     /// <para/>
     /// Two directions: a pull for reservations created/modified in the host since a checkpoint,
     /// and a push of guest records. Both run on whatever thread lifetime the host supervision model
-    /// imposes, so implementations must be side-effect-free, thread-safe, and re-entrant
-    /// (MVP-OP-001, T-040). Re-exporting the same records with the same values must leave the
+    /// imposes, so implementations must be side-effect-free, thread-safe, and re-entrant.
+    /// Re-exporting the same records with the same values must leave the
     /// host unchanged.
     /// <para/>
     /// This interface and its return types must not reference JalbeZo.Core.Enumerations or any
-    /// mapping code (MVP-OP-008, T-036).
+    /// mapping code.
     /// </summary>
     public interface IPmsSyncAdapter
     {
@@ -24,15 +24,15 @@ namespace RaldeNo.Services.Integrator.Integration.Interfaces
         /// Reservations created, modified, checked in, checked out, or cancelled in the host since
         /// <paramref name="sinceUtc"/>, ordered oldest first. The caller (the existing
         /// reservation-import worker) best-effort matches each PMS reservation to its guests by
-        /// PmsReservationId, and owns checkpoint/retry persistence (MVP-IMP-006..008, T-038/T-039)
-        /// and the PmsAddressUid reconciliation (MVP-OP-006, T-013).
+        /// PmsReservationId, and owns checkpoint/retry persistence
+        /// and the PmsAddressUid reconciliation.
         /// </summary>
         IEnumerable<PmsReservationPayload> FetchReservationsSince(DateTime sinceUtc);
 
         /// <summary>
         /// Same as <see cref="FetchReservationsSince(DateTime)"/>, with an optional correlation id
         /// stitched as an Oracle client tag (<c>?/*CID:{correlationId}*/</c>) on every query this
-        /// fetch runs, so DBA can join host-side sessions (v$session.CLIENT_IDENTIFIER, MVP-OP-012)
+        /// fetch runs, so DBA can join host-side sessions (v$session.CLIENT_IDENTIFIER)
         /// against the importer's structured logging. A null/blank id produces no tag.
         /// </summary>
         IEnumerable<PmsReservationPayload> FetchReservationsSince(DateTime sinceUtc, string correlationId);
@@ -57,17 +57,17 @@ namespace RaldeNo.Services.Integrator.Integration.Interfaces
 
         /// <summary>
         /// Write guest records (consent summary: policies, valid biometrics, applied fees).
-        /// Re-exporting an unchanged record must be a no-op on the host side; MVP-OP-004 (T-014)
-        /// defines the ack/retry delivery contract the exporter applies to results.
+        /// Re-exporting an unchanged record must be a no-op on the host side; the exporter
+        /// applies the ack/retry delivery contract to results.
         /// <para/>
         /// OBSOLETE upstream export path: <c>GuestExportSyncService</c> is not registered and no
-        /// staging source populates the T-043 CSV files, so this path is never exercised at
-        /// runtime (T-043 §5.2/§7.5). It is retained only to satisfy this interface until the
+        /// staging source populates the CSV files, so this path is never exercised at
+        /// runtime. It is retained only to satisfy this interface until the
         /// Fingerprint activation project defines whether and how to remove it; do not treat it
         /// as supported or maintained.
         /// </summary>
         /// <param name="pmsType">
-        /// Validated PMS identity (CONTRACTS.md §6.9 guest export idempotency/repair); 7 is the
+        /// Validated PMS identity; 7 is the
         /// TOTVS CM Oracle slot. Implementations require the matching MigrationSlice resource and
         /// must not infer PMS identity from PmsAddressUid or from the shape.
         /// </param>
@@ -76,7 +76,7 @@ namespace RaldeNo.Services.Integrator.Integration.Interfaces
         /// <summary>
         /// Same as <see cref="ExportGuests(List, int)"/>, with an optional correlation id stitched
         /// as an Oracle client tag (<c>?/*CID:{correlationId}*/</c>) on every step this export
-        /// runs, so DBA can join host-side sessions (v$session.CLIENT_IDENTIFIER, MVP-OP-012)
+        /// runs, so DBA can join host-side sessions (v$session.CLIENT_IDENTIFIER)
         /// against the importer's structured logging. A null/blank id produces no tag.
         /// </summary>
         void ExportGuests(List<PmsGuestExportPayload> guests, int pmsType, string correlationId);
