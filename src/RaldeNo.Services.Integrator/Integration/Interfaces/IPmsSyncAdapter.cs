@@ -59,12 +59,6 @@ namespace RaldeNo.Services.Integrator.Integration.Interfaces
         /// Write guest records (consent summary: policies, valid biometrics, applied fees).
         /// Re-exporting an unchanged record must be a no-op on the host side; the exporter
         /// applies the ack/retry delivery contract to results.
-        /// <para/>
-        /// OBSOLETE upstream export path: <c>GuestExportSyncService</c> is not registered and no
-        /// staging source populates the CSV files, so this path is never exercised at
-        /// runtime. It is retained only to satisfy this interface until the
-        /// Fingerprint activation project defines whether and how to remove it; do not treat it
-        /// as supported or maintained.
         /// </summary>
         /// <param name="pmsType">
         /// Validated PMS identity; 7 is the
