@@ -8,7 +8,7 @@ namespace RaldeNo.Services.Integrator.Integration.AccountStatementSources
     public class CheckinAccountStatementSource : IAccountStatementSource, IDisposable
     {
         private FbConnection _connection;
-        private static string _command1 = @"select
+        private static string _accountStatementsCommand = @"select
                 cast(pr.apto as integer) as apartment,
                 pr.hospede_conta as accountGuest
             from
@@ -20,7 +20,7 @@ namespace RaldeNo.Services.Integrator.Integration.AccountStatementSources
                 apartment,
                 accountGuest";
 
-        private static string _command2 = @"select
+        private static string _pointsOfSaleCommand = @"select
                 pr.descricao_historico as pointOfSale
             from
                 pr_integracao_extrato_contas pr
@@ -32,7 +32,7 @@ namespace RaldeNo.Services.Integrator.Integration.AccountStatementSources
             order by
                 pointOfSale";
 
-        private static string _command3 = @"select
+        private static string _itemsCommand = @"select
                 pr.data || ' ' || pr.hora as datetime,
                 pr.obs as product,
                 pr.valor as price,
@@ -71,7 +71,7 @@ namespace RaldeNo.Services.Integrator.Integration.AccountStatementSources
 
         private List<AccountStatement> _getAccountStatements()
         {
-            using var cmd = new FbCommand(_command1, _connection);
+            using var cmd = new FbCommand(_accountStatementsCommand, _connection);
             using var reader = cmd.ExecuteReader();
 
             var accountStatements = new List<AccountStatement>();
@@ -101,7 +101,7 @@ namespace RaldeNo.Services.Integrator.Integration.AccountStatementSources
 
         private List<AccountStatementPointOfSale> _getPointsOfSale(int apartment, string guestName)
         {
-            using var cmd = new FbCommand(_command2, _connection);
+            using var cmd = new FbCommand(_pointsOfSaleCommand, _connection);
 
             cmd.Parameters.Add("APARTMENT", FbDbType.Integer);
             cmd.Parameters.Add("GUEST_NAME", FbDbType.Text);
@@ -126,7 +126,7 @@ namespace RaldeNo.Services.Integrator.Integration.AccountStatementSources
 
         private List<AccountStatementItem> _getItems(int apartment, string guestName, string pointOfSale)
         {
-            using var cmd = new FbCommand(_command3, _connection);
+            using var cmd = new FbCommand(_itemsCommand, _connection);
 
             cmd.Parameters.Add("APARTMENT", FbDbType.Integer);
             cmd.Parameters.Add("GUEST_NAME", FbDbType.Text);
