@@ -53,8 +53,8 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
     {
         public static string Format(PmsGuestExportPayload guest)
         {
-            var builder = new StringBuilder(670);
-            builder.Append("HOS");
+            var builder = new StringBuilder(TxtProtocolLayouts.HosLineLength);
+            builder.Append(TxtProtocolLayouts.OpHos);
             builder.Append(TxtFieldFormatter.PadRight(guest.PmsReservationId, 20));
             builder.Append(TxtFieldFormatter.PadRight(guest.PmsGuestId, 20));
             builder.Append(TxtFieldFormatter.PadLeft(guest.ReservationId.ToString(), 12));
@@ -88,9 +88,9 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
             builder.Append(TxtFieldFormatter.PadLeft(guest.ReservationStatusCode.ToString(), 2));
 
             string line = builder.ToString();
-            if (line.Length != 670)
+            if (line.Length != TxtProtocolLayouts.HosLineLength)
             {
-                line = line.Length > 670 ? line.Substring(0, 670) : line.PadRight(670, ' ');
+                line = line.Length > TxtProtocolLayouts.HosLineLength ? line.Substring(0, TxtProtocolLayouts.HosLineLength) : line.PadRight(TxtProtocolLayouts.HosLineLength, ' ');
             }
             return line;
         }

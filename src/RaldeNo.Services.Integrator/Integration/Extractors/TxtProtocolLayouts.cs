@@ -1,8 +1,8 @@
 namespace RaldeNo.Services.Integrator.Integration.Extractors
 {
     /// <summary>
-    /// POS legacy .txt column layout constants for RSV/HOS lines. Implementation detail of
-    /// <see cref="PosExtractor"/>; not exposed as part of the assured external contract.
+    /// Legacy .txt column layout constants for RSV/HOS lines. Implementation detail of
+    /// <see cref="TxtReservationParser"/> and <see cref="TxtHosLineFormatter"/>; not exposed as part of the assured external contract.
     /// </summary>
     internal static class TxtProtocolLayouts
     {

@@ -35,13 +35,13 @@ namespace RaldeNo.Services.Integrator.Integration.Extractors
                 return false;
             }
 
-            if (line.Length < 272)
+            if (line.Length < TxtProtocolLayouts.RsvLineLength)
             {
-                error = $"Linha RSV com {line.Length} caracteres; esperado {272}.";
+                error = $"Linha RSV com {line.Length} caracteres; esperado {TxtProtocolLayouts.RsvLineLength}.";
                 return false;
             }
 
-            if (!string.Equals(TxtFieldFormatter.SubstringField(line, Op, 3).Trim(), "RSV", StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(TxtFieldFormatter.SubstringField(line, Op, 3).Trim(), TxtProtocolLayouts.OpRsv, StringComparison.OrdinalIgnoreCase))
             {
                 error = "Operação não é RSV.";
                 return false;
