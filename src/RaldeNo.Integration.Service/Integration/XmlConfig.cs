@@ -40,12 +40,12 @@ namespace RaldeNo.Integration.Service.Integration
             {
                 var serializer = new XmlSerializer(typeof(XmlConfig));
 
-                var root = Assembly.GetExecutingAssembly();
-                var rootDirectory = root.Location;
-                if (string.IsNullOrEmpty(rootDirectory))
-                    rootDirectory = new Uri(root.CodeBase).LocalPath;
+                var assembly = Assembly.GetExecutingAssembly();
+                var assemblyPath = assembly.Location;
+                if (string.IsNullOrEmpty(assemblyPath))
+                    assemblyPath = new Uri(assembly.CodeBase).LocalPath;
 
-                fs = new FileStream(Path.Combine(Path.GetDirectoryName(rootDirectory), _ConfigFileName), FileMode.Open);
+                fs = new FileStream(Path.Combine(Path.GetDirectoryName(assemblyPath), _ConfigFileName), FileMode.Open);
                 var xmlConfig = (XmlConfig)serializer.Deserialize(fs);
                 xmlConfig.DefinePositions();
                 return xmlConfig;

@@ -41,8 +41,8 @@ namespace RaldeNo.Integration.Service.Integration.Processors
                     accessDb.EndDate = altEntity.DataSaida;
                     accessDb.GuestName = altEntity.NomeCompleto;
 
-                    var apLogin = accessDb.Login;
-                    var apPassword = accessDb.Password;
+                    var oldLogin = accessDb.Login;
+                    var oldPassword = accessDb.Password;
 
                     switch (company.IntegrationConfiguration.LoginType)
                     {
@@ -83,7 +83,7 @@ namespace RaldeNo.Integration.Service.Integration.Processors
 
                     if (runMikrotik)
                     {
-                        if (accesses.Count == 1 && (apLogin != accessDb.Login || apPassword != accessDb.Password))
+                        if (accesses.Count == 1 && (oldLogin != accessDb.Login || oldPassword != accessDb.Password))
                         {
                             mikrotikProvider.Initialize();
                             mikrotikProvider.RemoveUser(accessDb.MikrotikLogin);
