@@ -159,7 +159,6 @@ namespace RaldeNo.Integration.Service.Integration.Extractors
                 if (nomeCompletoField.Alignment == "E") //Left Alignment
                     nomeCompleto = nomeCompleto.TrimEnd(' ');
 
-                ExtractNomeCompleto(nomeCompleto, xmlConfig);
                 return new ExtractedName
                 {
                     NameEstructure = ExtractNomeCompleto(nomeCompleto, xmlConfig),
@@ -187,7 +186,6 @@ namespace RaldeNo.Integration.Service.Integration.Extractors
                     sobreNomeHospede = sobreNomeHospede.TrimEnd(' ');
             }
 
-            ExtractFullName(nomeHospede, sobreNomeHospede, xmlConfig);
             return new ExtractedName
             {
                 NameEstructure = ExtractFullName(nomeHospede, sobreNomeHospede, xmlConfig),
@@ -197,7 +195,6 @@ namespace RaldeNo.Integration.Service.Integration.Extractors
 
         private string RemoverAcentos(string strTexto)
         {
-            strTexto = strTexto.ToString();
             strTexto = Regex.Replace(strTexto, "[ÁÀÂÃ]", "A");
             strTexto = Regex.Replace(strTexto, "[ÉÈÊ]", "E");
             strTexto = Regex.Replace(strTexto, "[Í]", "I");

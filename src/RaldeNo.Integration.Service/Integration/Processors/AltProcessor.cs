@@ -17,7 +17,7 @@ namespace RaldeNo.Integration.Service.Integration.Processors
         public Services.Core.ExecutionResult Execute(Entities.IntegrationEntity entity, string line)
         {
             var result = new Services.Core.ExecutionResult();
-            var mikrotikProvider = (IMikrotikService)null;
+            IMikrotikService mikrotikProvider = null;
 
             var company = ApplicationBootStrapper.Company;
 
